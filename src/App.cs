@@ -263,7 +263,7 @@ namespace CopyCourier
             if (!TitleAllowed(fg)) { clip.Prime(snap.Seq); return; }   // 범위 밖 창의 이벤트는 통째로 무시 — 피킹도 안 한다
             ClipDecision d = clip.Resolve(snap, known, now);
             // 이벤트가 있으면 숨김을 끝낸다.
-            if (d.Type != ClipEventType.None) courier.EndHide();
+            if (d.Type != ClipEventType.Same) courier.EndHide();
 
             switch (d.Type)
             {
@@ -292,7 +292,7 @@ namespace CopyCourier
                     courier.OnCopy(MakeParcel(d.Seq, d.Class, cut, shot), incoming, QuietNow(now), now);
                     LogClip(snap, "new" + (cut ? " cut" : "") + (shot ? " shot" : "") + (incoming ? " incoming" : ""));
                     break;
-                // ClipEventType.None lands here as well; nothing changed for the courier, so
+                // ClipEventType.Same lands here as well; nothing changed for the courier, so
                 // hiding is not ended and AfterEvent is skipped.
                 default:
                     LogClip(snap, "phantom");

@@ -79,7 +79,7 @@ namespace CopyCourier {
 			Add(l, art.Parcel(Shape.Crate, Sticker.Folder, false, false, 1.0f), "화물 100%");
 			Add(l, art.Parcel(Shape.Envelope, Sticker.None, false, false, 0.9f), "재배송 봉투");
 
-			foreach (BitKind b in new[] { BitKind.Flake, BitKind.Frame, BitKind.Folder, BitKind.Star, BitKind.Peanut, BitKind.Shred }) Add(l, art.Bit(b, 2.0f), b.ToString());
+			foreach (BitKind b in new[] { BitKind.Slip, BitKind.Frame, BitKind.Folder, BitKind.Star, BitKind.Peanut, BitKind.Shred }) Add(l, art.Bit(b, 2.0f), b.ToString());
 
 			Row(l);
 			Add(l, art.Stamp("배달 완료", false, 1.5f), "");

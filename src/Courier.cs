@@ -148,7 +148,7 @@ namespace CopyCourier {
       Carry.Spring.Omega = Look.Omega(Look.ShapeOf(p.Kind, p.Big, p.Cut));
       // The spring is snapped so it starts on its target instead of flying in from elsewhere.
       Carry.Spring.Snap(FollowTarget(p, cursor));
-      if (!p.Sealed) Sound(p.Cut ? Snd.PickupSnip : (p.Shot ? Snd.PickupCam : Snd.Pickup), 0.5f);
+      if (!p.Sealed) Sound(p.Cut ? Snd.Snip : (p.Shot ? Snd.Shutter : Snd.Pickup), 0.5f);
     }
 
     /// <summary>
@@ -538,7 +538,7 @@ namespace CopyCourier {
       if (!d.StampSounded && t >= StampAt(d) - 0.000000001) {
         d.StampSounded = true;
         // Sealed deliveries still mark the sound as done, so it is not retried.
-        if (!d.Sealed) Sound(d.Style == DeliveryStyle.Full ? Snd.StampFull : Snd.StampSmall, 1f);
+        if (!d.Sealed) Sound(d.Style == DeliveryStyle.Full ? Snd.Stamp : Snd.Tick, 1f);
       }
       if (!d.BellSounded && (d.Milestone > 0 || d.RankUp >= 0) && t >= StampAt(d) + BellAfterStamp - 0.000000001) {
         d.BellSounded = true;
@@ -650,10 +650,10 @@ namespace CopyCourier {
       if (!fresh) { int came = k.Pending(rel) + (k.MoveAt(rel) < 0 ? 0 : 1); if (came > 1) return false; }
       var m = new TruckMove();
       m.FromInside = k.FinallyInside;
-      // Up from outside enters at the top, and down from inside hops; otherwise the chain exits
-      // around.
-      m.Kind = up ? (m.FromInside ? TruckMoveKind.ExitAround : TruckMoveKind.EnterTop)
-                  : (m.FromInside ? TruckMoveKind.Hop : TruckMoveKind.ExitAround);
+      // Up from outside climbs, and down from inside descends; otherwise the crew hops where it
+      // stands.
+      m.Kind = up ? (m.FromInside ? TruckMoveKind.Hop : TruckMoveKind.Climb)
+                  : (m.FromInside ? TruckMoveKind.Descend : TruckMoveKind.Hop);
       // Moves queue back to back, and the first one starts at 0.16.
       double after = k.Moves.Count == 0 ? 0.16 : k.Moves[k.Moves.Count - 1].EndsAt;
       m.At = Math.Max(rel, after);

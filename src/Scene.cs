@@ -164,7 +164,7 @@ namespace CopyCourier
             var sp = ParcelSprite(shape, p.Kind, p.Shot, p.Cut, false, scale);
 
             float pop = 1f, tilt = 0f;
-            if (k.State == CarryState.Arriving)
+            if (k.State == CarryState.PickUp)
             {
                 // u is normalised over the 0.35 s arrival. pop is OutTime + 0.8·ease, so when the
                 // ease reaches 1 pop is 0.2 + 0.8 = 1.0. The 0.05 floor keeps the sprite from
@@ -182,7 +182,7 @@ namespace CopyCourier
             under.Add(Placed.Of(sp, k.Pos.X, k.Pos.Y, tilt, pop));
             // The tape is added after the parcel into the same pile, with the same pop, so it
             // stays on the parcel's front as it grows.
-            if (k.State == CarryState.Arriving) FreshTape(shape, k.Pos, scale, pop, now - k.Since);
+            if (k.State == CarryState.PickUp) FreshTape(shape, k.Pos, scale, pop, now - k.Since);
         }
 
         /// <summary>A light tape strip across the front of the parcel, fading out again.</summary>
@@ -483,7 +483,7 @@ namespace CopyCourier
         /// that is not yet showing sets nothing.</summary>
         static void Skip(ShowState s, Delivery d, double now)
         {
-            // Flags are set purely from elapsed time since landing. Pending and flying deliveries
+            // Flags are set purely from elapsed time since landing. Aiming and flying deliveries
             // are untouched, so their shows start fresh on landing.
             if (d.Phase != DeliveryPhase.Show) return;
             var u = now - d.Landed;
@@ -545,7 +545,7 @@ namespace CopyCourier
             float s = Math.Max(0.25f, d.Scale);
             var shape = ShapeOf(d);
 
-            if (d.Phase == DeliveryPhase.Pending || d.Phase == DeliveryPhase.Flying)
+            if (d.Phase == DeliveryPhase.Aiming || d.Phase == DeliveryPhase.Flying)
             {
                 FlightFrame(d, st, shape, s, now);
                 return;
@@ -655,7 +655,7 @@ namespace CopyCourier
             // The cut look is shown only for full deliveries in flight.
             var sp = ParcelSprite(shape, d.Kind, d.Shot, d.Cut && d.Style == DeliveryStyle.Full, false, s * Small(d));
 
-            if (d.Phase == DeliveryPhase.Pending) { under.Add(Placed.Of(sp, d.Pos.X, d.Pos.Y, 0, 1f)); return; }
+            if (d.Phase == DeliveryPhase.Aiming) { under.Add(Placed.Of(sp, d.Pos.X, d.Pos.Y, 0, 1f)); return; }
 
             double since = now - d.AimedAt;
             double landAt = d.AimedAt + d.FlightTime;
@@ -745,9 +745,9 @@ namespace CopyCourier
         void Burst(Delivery d, Shape shape, PointF land, float w, float h, float s)
         {
             int n = shape == Shape.Crate ? 22 : shape == Shape.BigBox ? 16 : shape == Shape.Envelope ? 8 : 12;
-            var bits = art.Bit(d.Kind == ParcelKind.Image ? BitKind.Sheet
+            var bits = art.Bit(d.Kind == ParcelKind.Image ? BitKind.Frame
                              : d.Kind == ParcelKind.Files ? BitKind.Folder
-                             : d.Kind == ParcelKind.Mystery ? BitKind.Dot : BitKind.Box, s);
+                             : d.Kind == ParcelKind.Mystery ? BitKind.Peanut : BitKind.Slip, s);
             var peanut = art.Bit(BitKind.Peanut, s);
             bool env = shape == Shape.Envelope, crate = shape == Shape.Crate;
             // A crate that went into Explorer pours with the same count and bit sprite instead of

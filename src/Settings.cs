@@ -118,8 +118,8 @@ namespace CopyCourier {
             Line(sb, "hideFromCapture", HideFromCapture);
             Line(sb, "skits", Skits);
             Line(sb, "welcomed", Welcomed);
-            // Unknown is not written, so the next Load leaves the field at its default.
-            if (AutostartState != AutostartMark.Unknown) sb.Append("autostartDefault=").Append(AutostartMarks.Key(AutostartState)).Append("\r\n");
+            // None is not written, so the next Load leaves the field at its default.
+            if (AutostartState != AutostartMark.None) sb.Append("autostartDefault=").Append(AutostartMarks.Key(AutostartState)).Append("\r\n");
             sb.Append("statsDay=").Append(Stats.Day).Append("\r\n");
             Line(sb, "copiesToday", Stats.Copies);
             Line(sb, "deliveriesToday", Stats.Deliveries);

@@ -10,10 +10,10 @@ namespace CopyCourier {
     public double Duration { get { return SkitTimes.MoveTime(Kind); } }
     public double EndsAt { get { return At + Duration; } }
     /// <summary>
-    /// EnterTop ends inside, Hop keeps the side it started on, and ExitAround ends outside.
+    /// Climb ends inside, Hop keeps the side it started on, and Descend ends outside.
     /// </summary>
     public bool EndsInside {
-      get { return Kind == TruckMoveKind.EnterTop || (Kind == TruckMoveKind.Hop && FromInside); }
+      get { return Kind == TruckMoveKind.Climb || (Kind == TruckMoveKind.Hop && FromInside); }
     }
   }
 

@@ -1,0 +1,4 @@
+using Xunit;
+namespace CopyCourier.Tests {
+	public class SmokeTests { [Fact] public void Runs() { Assert.True(true); } }
+}
