@@ -1,6 +1,7 @@
-/* A stand-in for Windows' PostMessage from another program, for running CopyCourier under Mono on
- * Linux; not part of the program. Usage: postmsg HWND MSG WPARAM LPARAM (decimal or 0x hex).
- * It sends the X ClientMessage (_SWF_PostMessageAtom) that Mono turns into a window message. */
+/* Part of a stand-in for Windows' user32/gdi32/winmm/shell32/shcore/oleacc for running under Mono on
+ * Linux; not part of the program. PostMessage from a shell: postmsg HWND MSG WPARAM LPARAM (decimal
+ * or 0x hex) sends the X ClientMessage (_SWF_PostMessageAtom) that Mono turns into a window message.
+ * HWND is the Form's Handle: under Mono the child of the X window that carries the form's title. */
 #include <X11/Xlib.h>
 #include <stdio.h>
 #include <stdlib.h>

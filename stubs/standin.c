@@ -16,6 +16,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <time.h>
+#include <unistd.h>
 
 #define API __attribute__((visibility("default")))
 typedef int BOOL;
@@ -101,7 +102,7 @@ static unsigned char *prop(Display *d, Window w, const char *name, Atom *type, u
 static UINT seq = 1, formats[MAXF], nformats, enum_pos;
 static Window owner, ourwin;
 static HWND listeners[8];
-static int pending, initial = 1;
+static int waiting, initial = 1;
 static char *regnames[256];
 static UINT nreg;
 
@@ -115,7 +116,7 @@ static void add_format(UINT *f, UINT *n, UINT id) {
 	for (UINT i = 0; i < *n; i++) if (f[i] == id) return;
 	if (*n < MAXF) f[(*n)++] = id;
 }
-static void read_targets(Window win, UINT *f, UINT *n) {   /* the owner's TARGETS as format ids */
+static void read_targets(UINT *f, UINT *n) {   /* the owner's TARGETS as format ids */
 	Atom type; unsigned long cnt;
 	Atom *a = (Atom *)prop(ed, ourwin, "_STANDIN_TARGETS", &type, &cnt);
 	*n = 0;
@@ -140,7 +141,6 @@ static void read_targets(Window win, UINT *f, UINT *n) {   /* the owner's TARGET
 		XFree(s);
 	}
 	XFree(a);
-	(void)win;
 }
 static void clip_changed(Window own, UINT *f, UINT n) {    /* new formats: bump, notify */
 	pthread_mutex_lock(&mu);
@@ -239,7 +239,8 @@ static void *run(void *arg) {
 		XISelectEvents(ed, root, &em, 1);
 	}
 	Window own = XGetSelectionOwner(ed, clip);             /* what is on the clipboard already */
-	if (own) { pending = 1; XConvertSelection(ed, clip, targets, into, ourwin, CurrentTime); }
+	Time want = CurrentTime;                               /* the time of the TARGETS request answered next */
+	if (own) { waiting = 1; XConvertSelection(ed, clip, targets, into, ourwin, want); }
 	else clip_changed(None, NULL, 0);
 	XFlush(ed);
 	for (;;) {
@@ -248,16 +249,16 @@ static void *run(void *arg) {
 		if (ev.type == fe + XFixesSelectionNotify) {
 			XFixesSelectionNotifyEvent *s = (XFixesSelectionNotifyEvent *)&ev;
 			if (s->subtype == XFixesSetSelectionOwnerNotify && s->owner) {
-				pending++; own = s->owner;
-				XConvertSelection(ed, clip, targets, into, ourwin, s->selection_timestamp);
-			} else { pending = 0; clip_changed(None, NULL, 0); }
-		} else if (ev.type == SelectionNotify && ev.xselection.property == into) {
-			UINT f[MAXF], n;
-			read_targets(own, f, &n);
-			XDeleteProperty(ed, ourwin, into);
-			if (pending && !--pending) clip_changed(own, f, n);   /* a newer owner's answer is still due */
-		} else if (ev.type == SelectionNotify) {               /* the owner refused TARGETS */
-			if (pending && !--pending) clip_changed(own, NULL, 0);
+				waiting = 1; own = s->owner; want = s->selection_timestamp;
+				XConvertSelection(ed, clip, targets, into, ourwin, want);
+			} else { waiting = 0; clip_changed(None, NULL, 0); }
+		} else if (ev.type == SelectionNotify) {               /* property None: the owner refused TARGETS */
+			UINT f[MAXF], n = 0;
+			if (ev.xselection.property == into) { read_targets(f, &n); XDeleteProperty(ed, ourwin, into); }
+			if (waiting && (ev.xselection.time == want || ev.xselection.time == CurrentTime)) {   /* not an older owner's */
+				waiting = 0;
+				clip_changed(own, f, n);
+			}
 		} else if (ev.type == GenericEvent && ev.xcookie.extension == xi_opcode && XGetEventData(ed, &ev.xcookie)) {
 			if (ev.xcookie.evtype == XI_RawKeyPress || ev.xcookie.evtype == XI_RawKeyRelease) raw_key(ev.xcookie.data);
 			XFreeEventData(ed, &ev.xcookie);
@@ -411,18 +412,17 @@ API HWND GetForegroundWindow(void) {
 	pthread_mutex_unlock(&mu);
 	return (HWND)(uintptr_t)w;
 }
-API UINT GetWindowThreadProcessId(HWND hwnd, UINT *pid) {  /* _NET_WM_PID, the window's or a parent's */
+API UINT GetWindowThreadProcessId(HWND hwnd, UINT *pid) {  /* the window's _NET_WM_PID */
 	UINT p = 0;
+	Atom type; unsigned long n;
 	pthread_mutex_lock(&mu);
 	Display *d = call_display();
-	for (Window w = W(hwnd); d && w && !p;) {
-		Atom type; unsigned long n; Window root, parent, *kids; unsigned nk;
-		long *v = (long *)prop(d, w, "_NET_WM_PID", &type, &n);
-		if (v) { if (n) p = v[0]; XFree(v); }
-		if (p || !XQueryTree(d, w, &root, &parent, &kids, &nk)) break;
-		if (kids) XFree(kids);
-		w = parent == root ? None : parent;
-	}
+	long *v = d && hwnd ? (long *)prop(d, W(hwnd), "_NET_WM_PID", &type, &n) : NULL;
+	if (v) { if (n) p = v[0]; XFree(v); }
+	/* Mono sets none: a window of the X client that made the program's registered windows is the
+	 * program's own (private4 is the connection's resource id mask) */
+	HWND mine = raw_target ? raw_target : listeners[0];
+	if (d && !p && hwnd && mine && !((W(hwnd) ^ W(mine)) & ~((_XPrivDisplay)d)->private4)) p = getpid();
 	pthread_mutex_unlock(&mu);
 	if (pid) *pid = p;
 	return p;
@@ -632,6 +632,19 @@ static LAYER *layer(HWND h, int create) {                  /* with mu held and c
 	}
 	return NULL;
 }
+static void shape(LAYER *l, OBJ *bmp, int sx, int sy) {  /* pixels at least 1/8 opaque, over black */
+	int bpr = (l->cx + 7) / 8;
+	char *bits = calloc((size_t)bpr * l->cy, 1);
+	for (int y = 0; y < l->cy && sy + y < bmp->h; y++)
+		for (int x = 0; x < l->cx && sx + x < bmp->w; x++)
+			if (bmp->bits[(size_t)(sy + y) * bmp->w + sx + x] >> 24 >= 32) bits[y * bpr + x / 8] |= 1 << (x & 7);
+	Pixmap pm = XCreateBitmapFromData(cd, l->w, bits, l->cx, l->cy);
+	XserverRegion r = XFixesCreateRegionFromBitmap(cd, pm);
+	XFixesSetWindowShapeRegion(cd, l->w, ShapeBounding, 0, 0, r);
+	XFixesDestroyRegion(cd, r);
+	XFreePixmap(cd, pm);
+	free(bits);
+}
 typedef struct { unsigned char BlendOp, BlendFlags, SourceConstantAlpha, AlphaFormat; } BLENDFUNCTION;
 API BOOL UpdateLayeredWindow(HWND hwnd, void *hdcDst, POINT *dst, POINT *size, void *hdcSrc, POINT *src,
                              UINT key, BLENDFUNCTION *blend, UINT flags) {
@@ -655,6 +668,10 @@ API BOOL UpdateLayeredWindow(HWND hwnd, void *hdcDst, POINT *dst, POINT *size, v
 			XFreeGC(cd, gc);
 			im->data = NULL;
 			XDestroyImage(im);
+			char cm[32];
+			snprintf(cm, sizeof cm, "_NET_WM_CM_S%d", DefaultScreen(cd));
+			if (!XGetSelectionOwner(cd, XInternAtom(cd, cm, False)))   /* no compositor: shape to the picture */
+				shape(l, bmp, src ? src->x : 0, src ? src->y : 0);
 		}
 		XMoveResizeWindow(cd, l->w, l->x, l->y, l->cx, l->cy);
 		if (l->shown) XRaiseWindow(cd, l->w);               /* HWND_TOPMOST: above windows mapped since */
