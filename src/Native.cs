@@ -203,7 +203,7 @@ namespace CopyCourier
         public static double ScaleAt(Point p)
         {
             uint dx, dy;
-            return GetDpiForMonitor(MonitorHandle(p), MDT_EFFECTIVE_DPI, out dx, out dy) == 0 && dx > 0 ? dx / 96.0 : 1.0;
+            return GetDpiForMonitor(MonitorHandle(p), MDT_EFFECTIVE_DPI, out dx, out dy) == 0 ? dx / 96.0 : 1.0;
         }
 
         public static Rectangle MonitorAt(Point p) { return Info(p).rcMonitor.ToRectangle(); }
@@ -216,7 +216,7 @@ namespace CopyCourier
             return mi;
         }
 
-        static Rectangle ToRectangle(this RECT r) { return Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom); }
+        internal static Rectangle ToRectangle(this RECT r) { return Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom); }
 
         public static int ProcessOf(IntPtr hwnd)
         {
@@ -225,10 +225,10 @@ namespace CopyCourier
             return (int)pid;
         }
 
-        // The full path of the process's executable, or null when it has gone or may not be read.
+        // The file name of the process's executable, or null when it has gone or may not be read.
         public static string ExeName(int pid)
         {
-            try { using (Process p = Process.GetProcessById(pid)) return p.MainModule.FileName; }
+            try { using (Process p = Process.GetProcessById(pid)) return p.MainModule.ModuleName; }
             catch (Exception) { return null; }
         }
 

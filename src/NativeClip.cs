@@ -11,7 +11,7 @@ namespace CopyCourier
     // ids and the owner, never the contents. Also capture hiding and the tray icon's rectangle.
     internal static class NativeClip
     {
-        const uint WDA_NONE = 0x00, WDA_MONITOR = 0x01, WDA_EXCLUDEFROMCAPTURE = 0x11;
+        const uint WDA_NONE = 0x00, WDA_EXCLUDEFROMCAPTURE = 0x11;
 
         [StructLayout(LayoutKind.Sequential)]
         struct NOTIFYICONIDENTIFIER
@@ -51,7 +51,8 @@ namespace CopyCourier
 
         public static KnownFormats Known()
         {
-            return new KnownFormats {
+            return new KnownFormats
+            {
                 Html = RegisterClipboardFormatW("HTML Format"),
                 Rtf = RegisterClipboardFormatW("Rich Text Format"),
                 Png = RegisterClipboardFormatW("PNG"),
@@ -103,7 +104,8 @@ namespace CopyCourier
             return StandardName(id);
         }
 
-        static readonly string[] Standard = {
+        static readonly string[] Standard =
+        {
             "CF_TEXT", "CF_BITMAP", "CF_METAFILEPICT", "CF_SYLK", "CF_DIF", "CF_TIFF", "CF_OEMTEXT", "CF_DIB", "CF_PALETTE",
             "CF_PENDATA", "CF_RIFF", "CF_WAVE", "CF_UNICODETEXT", "CF_ENHMETAFILE", "CF_HDROP", "CF_LOCALE", "CF_DIBV5",
         };
@@ -114,12 +116,10 @@ namespace CopyCourier
             return id >= 1 && id <= Standard.Length ? Standard[id - 1] : "#" + id;
         }
 
-        // WDA_EXCLUDEFROMCAPTURE needs Windows 10 2004; before it, WDA_MONITOR at least blacks the
-        // window out of captures.
+        // WDA_EXCLUDEFROMCAPTURE leaves the window out of screen captures and recordings.
         public static void HideFromCapture(IntPtr hwnd, bool on)
         {
-            if (!on) SetWindowDisplayAffinity(hwnd, WDA_NONE);
-            else if (!SetWindowDisplayAffinity(hwnd, WDA_EXCLUDEFROMCAPTURE)) SetWindowDisplayAffinity(hwnd, WDA_MONITOR);
+            SetWindowDisplayAffinity(hwnd, on ? WDA_EXCLUDEFROMCAPTURE : WDA_NONE);
         }
 
         public static bool HiddenFromCapture(IntPtr hwnd)
@@ -132,8 +132,7 @@ namespace CopyCourier
         {
             NOTIFYICONIDENTIFIER nid = new NOTIFYICONIDENTIFIER { cbSize = Marshal.SizeOf(typeof(NOTIFYICONIDENTIFIER)), hWnd = hwnd, uID = (uint)id };
             Native.RECT r;
-            if (Shell_NotifyIconGetRect(ref nid, out r) != 0) return Rectangle.Empty;
-            return Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom);
+            return Shell_NotifyIconGetRect(ref nid, out r) == 0 ? r.ToRectangle() : Rectangle.Empty;
         }
     }
 }

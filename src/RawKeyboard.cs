@@ -39,7 +39,8 @@ namespace CopyCourier
 
         public static bool Register(IntPtr hwnd, bool on)
         {
-            RAWINPUTDEVICE d = new RAWINPUTDEVICE {
+            RAWINPUTDEVICE d = new RAWINPUTDEVICE
+            {
                 usUsagePage = UsagePageGeneric, usUsage = UsageKeyboard,
                 dwFlags = on ? RIDEV_INPUTSINK : RIDEV_REMOVE,
                 hwndTarget = on ? hwnd : IntPtr.Zero,   // RIDEV_REMOVE wants no window

@@ -123,7 +123,7 @@ namespace CopyCourier
                 g.CompositingMode = CompositingMode.SourceOver;
                 using (var p = new Pen(ParcelArt.Ink, 0.7f)) g.DrawEllipse(p, l + 3.6f, -1.4f, 2.8f, 2.8f);
                 Text(g, text, new RectangleF(l + 8, top, r - l - 10, bottom - top),
-                    grey ? Color.FromArgb(255, 96, 96, 96) : Color.FromArgb(255, 59, 42, 26), 10f);
+                    grey ? Color.FromArgb(255, 96, 96, 96) : Color.FromArgb(255, ParcelArt.Ink), 10f);
             });
         }
 

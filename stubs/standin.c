@@ -124,8 +124,11 @@ static void read_targets(UINT *f, UINT *n) {   /* the owner's TARGETS as format 
 	for (unsigned long i = 0; i < cnt; i++) {
 		char *s = XGetAtomName(ed, a[i]);
 		if (!s) continue;
-		if (!strcmp(s, "TARGETS") || !strcmp(s, "MULTIPLE") || !strcmp(s, "TIMESTAMP") || !strcmp(s, "SAVE_TARGETS")) ;
-		else if (!strcmp(s, "UTF8_STRING") || !strcmp(s, "STRING") || !strcmp(s, "TEXT") || !strncmp(s, "text/plain", 10)) {
+		char word[256];                                    /* ICCCM's requests and facts about the owner are no formats */
+		snprintf(word, sizeof word, " %s ", s);
+		if (strstr(" TARGETS MULTIPLE TIMESTAMP SAVE_TARGETS DELETE LENGTH LIST_LENGTH HOSTNAME IP_ADDRESS USER CLASS NAME"
+		           " CLIENT_WINDOW OWNER_OS PROCESS TASK ", word)) ;
+		else if (!strcmp(s, "UTF8_STRING") || !strcmp(s, "STRING") || !strcmp(s, "TEXT") || !strcmp(s, "COMPOUND_TEXT") || !strncmp(s, "text/plain", 10)) {
 			add_format(f, n, 13); add_format(f, n, 1);
 		}
 		else if (!strncmp(s, "image/", 6)) add_format(f, n, 8);
@@ -412,13 +415,19 @@ API HWND GetForegroundWindow(void) {
 	pthread_mutex_unlock(&mu);
 	return (HWND)(uintptr_t)w;
 }
-API UINT GetWindowThreadProcessId(HWND hwnd, UINT *pid) {  /* the window's _NET_WM_PID */
+API UINT GetWindowThreadProcessId(HWND hwnd, UINT *pid) {  /* _NET_WM_PID of the window or a parent */
 	UINT p = 0;
 	Atom type; unsigned long n;
 	pthread_mutex_lock(&mu);
 	Display *d = call_display();
-	long *v = d && hwnd ? (long *)prop(d, W(hwnd), "_NET_WM_PID", &type, &n) : NULL;
-	if (v) { if (n) p = v[0]; XFree(v); }
+	Window w = d ? W(hwnd) : None, root, parent, *kids; unsigned k;
+	while (w) {                                            /* a child is its top window's: xterm's text area owns the selection */
+		long *v = (long *)prop(d, w, "_NET_WM_PID", &type, &n);
+		if (v) { if (n) p = v[0]; XFree(v); }
+		if (p || !XQueryTree(d, w, &root, &parent, &kids, &k)) break;
+		if (kids) XFree(kids);
+		w = parent == root ? None : parent;
+	}
 	/* Mono sets none: a window of the X client that made the program's registered windows is the
 	 * program's own (private4 is the connection's resource id mask) */
 	HWND mine = raw_target ? raw_target : listeners[0];

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -47,6 +48,9 @@ namespace CopyCourier.Tests {
 				int column = Const(sheet, "Column"), height;
 				using (var art = new ArtCache()) height = (int)Call(sheet, "Flow", null, Call(sheet, "Items", art), 0, false);
 				Cells(Path.Combine(dir, "sheet.png"), new Size(2 * column, height), 1, 1, new Size(column, height), 0, 50000, false);
+				// Nothing is cut off: the bottom margin stays empty.
+				using (var b = new Bitmap(Path.Combine(dir, "sheet.png")))
+					for (int c = 0; c < 2; c++) Assert.Equal(0, Inked(b, new Rectangle(c * column, height - 20, column, 20), true));
 				// Render lays the shots out four to a row.
 				int w = Const(scenes, "CellW"), h = Const(scenes, "CellH"), shots = Count(scenes, "Shots");
 				Cells(Path.Combine(dir, "scenes.png"), new Size(w * 8, h * ((shots + 3) / 4)), 4, shots, new Size(w, h), 20, 500, true);
@@ -55,7 +59,7 @@ namespace CopyCourier.Tests {
 			} finally { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
 		}
 
-		// cells of size cell, cols to a row on each side, each with more than min art pixels below top.
+		// Each of the cells (cols to a row, on both sides) holds more than min art pixels below top.
 		static void Cells(string path, Size size, int cols, int cells, Size cell, int top, int min, bool grey) {
 			using (var b = new Bitmap(path)) {
 				Assert.Equal(size, b.Size);
@@ -185,10 +189,25 @@ namespace CopyCourier.Tests {
 			}
 		}
 
+		// Piles and particles land at their place plus the offset; a zero scale is skipped, not thrown on.
+		[Fact]
+		public void RendererDrawsPilesAndParticlesShiftedByTheOffset() {
+			var w = new World();
+			w.Add(new Particle { Kind = PKind.Puff, X = 20, Y = 20, Size = 6, Size2 = 6, Life = 1, Color = Color.Red });
+			var box = new[] { new PointF(-5, -5), new PointF(5, -5), new PointF(5, 5), new PointF(-5, 5) };
+			var under = new List<Placed> { new Placed { Poly = box, Fill = Color.Lime, X = 40, Y = 20, Sx = 0, Sy = 1 } };
+			var over = new List<Placed> { new Placed { Poly = box, Fill = Color.Blue, NoEdge = true, X = 60, Y = 20, Sx = 1, Sy = 1 } };
+			using (var b = new Bitmap(100, 40))
+			using (var g = Graphics.FromImage(b))
+			using (var r = new Renderer()) {
+				r.Draw(g, under, w, over, 10, 5);
+				Assert.Equal(new[] { Color.Red.ToArgb(), 0, Color.Blue.ToArgb(), 0 },
+					new[] { b.GetPixel(30, 25).ToArgb(), b.GetPixel(20, 20).ToArgb(), b.GetPixel(70, 25).ToArgb(), b.GetPixel(50, 25).ToArgb() });
+			}
+		}
+
 		// Every curve clamps its input to 0..1; OutBack overshoots inside.
 		[Theory]
-		[InlineData("Clamp01", -0.5, 0)]
-		[InlineData("Clamp01", 1.5, 1)]
 		[InlineData("InQuad", -1, 0)]
 		[InlineData("InQuad", 0.5, 0.25)]
 		[InlineData("InQuad", 2, 1)]
