@@ -29,7 +29,7 @@ namespace CopyCourier
         private static readonly Color WoodDark = Color.FromArgb(255, 122, 79, 39);
         private static readonly Color WoodFrame = Color.FromArgb(255, 156, 106, 58);
         private static readonly Color Pallet = Color.FromArgb(255, 139, 94, 52);
-        private static readonly Color Paper = Color.FromArgb(255, 255, 253, 247);
+        internal static readonly Color Paper = Color.FromArgb(255, 255, 253, 247);
 
         /// <summary>What to paint on this kind's letter or box.</summary>
         public static Sticker StickerOf(ParcelKind k, bool shot)

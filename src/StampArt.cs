@@ -13,7 +13,6 @@ namespace CopyCourier
         private static readonly Color Gold = Color.FromArgb(255, 196, 138, 18);
         private static readonly Color StampPaper = Color.FromArgb(225, 255, 251, 242);
         private static readonly Color GoldPaper = Color.FromArgb(225, 255, 246, 214);
-        private static readonly Color Paper = Color.FromArgb(255, 255, 253, 247);
         private static readonly Color GreyPaper = Color.FromArgb(255, 208, 208, 204);
         private static readonly Color Ribbon = Color.FromArgb(255, 52, 101, 190);
         private static readonly Color RibbonBack = Color.FromArgb(255, 34, 70, 140);
@@ -115,7 +114,7 @@ namespace CopyCourier
                 {
                     new PointF(l, 0), new PointF(l + 5, top), new PointF(r, top), new PointF(r, bottom), new PointF(l + 5, bottom)
                 };
-                using (var b = new SolidBrush(grey ? GreyPaper : Paper)) g.FillPolygon(b, tag);
+                using (var b = new SolidBrush(grey ? GreyPaper : ParcelArt.Paper)) g.FillPolygon(b, tag);
                 using (var p = new Pen(ParcelArt.Ink, 1f) { LineJoin = LineJoin.Round }) g.DrawPolygon(p, tag);
                 // The hole shows what is behind the tag.
                 g.CompositingMode = CompositingMode.SourceCopy;
@@ -148,11 +147,11 @@ namespace CopyCourier
                         new PointF(x0 + s * (tail - 4), (top + bottom) / 2 + drop), new PointF(x0 + s * tail, bottom + drop),
                         new PointF(x0 - s * 5, bottom + drop)
                     };
-                    Poly(g, RibbonBack, end);
+                    TruckArt.Poly(g, RibbonBack, 1f, end);
                     // The fold between the band and its tail.
-                    Poly(g, Color.FromArgb(255, 22, 46, 96), new PointF(x0, bottom), new PointF(x0 - s * 5, bottom + drop), new PointF(x0 - s * 5, bottom));
+                    TruckArt.Poly(g, Color.FromArgb(255, 22, 46, 96), 1f, new PointF(x0, bottom), new PointF(x0 - s * 5, bottom + drop), new PointF(x0 - s * 5, bottom));
                 }
-                Poly(g, Ribbon, new PointF(l, top), new PointF(r, top), new PointF(r, bottom), new PointF(l, bottom));
+                TruckArt.Poly(g, Ribbon, 1f, new PointF(l, top), new PointF(r, top), new PointF(r, bottom), new PointF(l, bottom));
                 using (var p = new Pen(RibbonEdge, 1.2f))
                 {
                     g.DrawLine(p, l + 1.5f, top + 2f, r - 1.5f, top + 2f);
@@ -164,12 +163,6 @@ namespace CopyCourier
                 band.Offset(-0.6f, -0.8f);
                 Text(g, text, band, Color.White, 14f);
             });
-        }
-
-        private static void Poly(Graphics g, Color c, params PointF[] pts)
-        {
-            using (var b = new SolidBrush(c)) g.FillPolygon(b, pts);
-            using (var p = new Pen(ParcelArt.Ink, 1f) { LineJoin = LineJoin.Round }) g.DrawPolygon(p, pts);
         }
     }
 }

@@ -82,7 +82,7 @@ namespace CopyCourier
 
         // -------------------------------------------------------------- helpers
 
-        private static void Poly(Graphics g, Color c, float line, params PointF[] pts)
+        internal static void Poly(Graphics g, Color c, float line, params PointF[] pts)
         {
             // A line width of 0 fills the shape without an outline.
             using (var b = new SolidBrush(c)) g.FillPolygon(b, pts);
