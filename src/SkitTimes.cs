@@ -9,7 +9,8 @@ namespace CopyCourier {
   public static class SkitTimes {
     public const double LandT = 0.72;
     /// <summary>
-    /// The crew waves this long after the last thing lands or the last move ends.
+    /// The crew waves this long after the last thing lands or the last move ends; a truck stage
+    /// then stands as long again, with its crew standing where the last move left it.
     /// </summary>
     const double Wave = 0.7;
     /// <summary>
@@ -31,7 +32,7 @@ namespace CopyCourier {
     }
 
     public static double End(Skit k) {
-      if (k.Kind == SkitKind.Truck) return k.Moves[k.Moves.Count - 1].EndsAt + Wave;
+      if (k.Kind == SkitKind.Truck) return k.Moves[k.Moves.Count - 1].EndsAt + 2 * Wave;
       return Landing(k.Kind, k.Items[k.Items.Count - 1]) + Wave;
     }
 

@@ -518,14 +518,7 @@ API BOOL GetGUIThreadInfo(UINT thread, GUITHREADINFO *g) { /* X has no caret: hw
 	g->hwndFocus = focus ? (HWND)(uintptr_t)focus : fg;
 	return 1;
 }
-static struct { HWND h; int index; int32_t v; } longs[64];
-API int32_t GetWindowLongW(HWND hwnd, int index) {
-	int32_t v = 0;
-	pthread_mutex_lock(&mu);
-	for (int i = 0; i < 64; i++) if (longs[i].h == hwnd && longs[i].index == index) v = longs[i].v;
-	pthread_mutex_unlock(&mu);
-	return v;
-}
+API int32_t GetWindowLongW(HWND hwnd, int index) { (void)hwnd; (void)index; return 0; }   /* X windows have no edit-control styles */
 static struct { HWND h; UINT a; } affinity[16];
 API BOOL SetWindowDisplayAffinity(HWND hwnd, UINT a) {
 	int i, free_ = -1;
@@ -733,17 +726,8 @@ API UINT waveOutOpen(void **h, UINT dev, const WAVEFORMATEX *fmt, void *cb, void
 }
 API UINT waveOutPrepareHeader(void *h, WAVEHDR *w, UINT size) { (void)h; (void)size; w->dwFlags |= WHDR_PREPARED; return 0; }
 API UINT waveOutUnprepareHeader(void *h, WAVEHDR *w, UINT size) { (void)h; (void)size; w->dwFlags &= ~WHDR_PREPARED; return 0; }
-API UINT waveOutWrite(void *h, WAVEHDR *w, UINT size) {    /* played at once; logged when asked */
+API UINT waveOutWrite(void *h, WAVEHDR *w, UINT size) {    /* played at once */
 	(void)h; (void)size;
-	const char *path = getenv("COPYCOURIER_WAVE_LOG");
-	FILE *f = path && *path ? fopen(path, "a") : NULL;
-	if (f) {
-		int16_t *s = (int16_t *)w->lpData;
-		int n = w->dwBufferLength / 2, peak = 0;
-		for (int i = 0; i < n; i++) if (abs(s[i]) > peak) peak = abs(s[i]);
-		fprintf(f, "samples=%d peak=%d\n", n, peak);
-		fclose(f);
-	}
 	w->dwFlags |= WHDR_DONE;
 	return 0;
 }
@@ -751,7 +735,23 @@ API UINT waveOutReset(void *h) { (void)h; return 0; }
 API UINT waveOutClose(void *h) { free(h); return 0; }
 
 /* ------------------------------------------------------------------ shell32, oleacc */
-API int SHQueryUserNotificationState(int *state) { *state = 5; return 0; }   /* QUNS_ACCEPTS_NOTIFICATIONS */
+API int SHQueryUserNotificationState(int *state) {          /* busy while the focused top window fills its screen */
+	HWND fg = GetForegroundWindow();
+	XWindowAttributes a, r; Window child; int x, y, busy = 0;
+	Atom type, *s; unsigned long n;
+	pthread_mutex_lock(&mu);
+	Display *d = call_display();
+	if (d && fg && XGetWindowAttributes(d, W(fg), &a) && XGetWindowAttributes(d, a.root, &r)
+	    && XTranslateCoordinates(d, W(fg), a.root, -a.border_width, -a.border_width, &x, &y, &child))
+		busy = x <= 0 && y <= 0 && x + a.width + 2 * a.border_width >= r.width && y + a.height + 2 * a.border_width >= r.height;
+	if (d && fg && !busy && (s = (Atom *)prop(d, W(fg), "_NET_WM_STATE", &type, &n))) {
+		for (unsigned long i = 0; i < n; i++) busy |= s[i] == XInternAtom(d, "_NET_WM_STATE_FULLSCREEN", False);
+		XFree(s);
+	}
+	pthread_mutex_unlock(&mu);
+	*state = busy ? 2 : 5;                                 /* QUNS_BUSY, QUNS_ACCEPTS_NOTIFICATIONS */
+	return 0;
+}
 API int Shell_NotifyIconGetRect(const void *id, RECT *r) { (void)id; memset(r, 0, sizeof *r); return (int)0x80004005; }
 API int AccessibleObjectFromWindow(HWND hwnd, int32_t id, const void *iid, void **obj) {
 	(void)hwnd; (void)id; (void)iid;

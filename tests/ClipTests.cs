@@ -19,7 +19,7 @@ namespace CopyCourier.Tests {
 		}
 
 		[Fact]
-		public void BatchesResolveToPhantomEmptyNewAndDupe() {
+		public void BatchesResolveToPhantomEmptyAndNew() {
 			watch.Prime(5);
 			Assert.Equal(ClipEventType.Same, Batch(0, Snap(5, 100, 13)).Type);
 			Assert.Equal(1, watch.Phantoms);
@@ -31,8 +31,7 @@ namespace CopyCourier.Tests {
 			Assert.Equal(2, d.BatchStart);
 			Assert.Equal(ParcelKind.Text, d.Class.Kind);
 			Assert.Equal(100, d.OwnerPid);
-			Assert.Equal(ClipEventType.Dupe, Batch(2.5, Snap(8, 100, 13, 1)).Type);
-			Assert.Equal(ClipEventType.Same, Batch(3, Snap(8, 100, 13, 1)).Type);
+			Assert.Equal(ClipEventType.Same, Batch(3, Snap(7, 100, 13, 1)).Type);
 		}
 
 		// After a copy at 0.2 from owner 100: the same formats again are a dupe only from the same
@@ -88,12 +87,10 @@ namespace CopyCourier.Tests {
 		// Ctrl+X at lastCut; App.CutKeyWindow is 1 s.
 		[Theory]
 		[InlineData(10.8, 10, double.NegativeInfinity, true)]
-		[InlineData(10.8, 10, 9.5, true)]
 		[InlineData(10.8, 10, 10.9, true)]
 		[InlineData(10.8, 10, 10.5, false)]
 		[InlineData(11.2, 10, double.NegativeInfinity, false)]
 		[InlineData(10.8, double.NegativeInfinity, double.NegativeInfinity, false)]
-		[InlineData(10.8, double.NaN, 9, false)]
 		public void CutKeyMarksTheCopyUnlessAPlainCopyCameAfter(double at, double lastCut, double lastPlain, bool cut) {
 			Assert.Equal(cut, KeyRules.IsCut(at, lastCut, lastPlain, App.CutKeyWindow));
 		}

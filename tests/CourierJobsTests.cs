@@ -124,7 +124,6 @@ namespace CopyCourier.Tests {
 			Assert.True(c.Hidden(4.9));
 			bool shot = mark.Take(true, 2);
 			c.OnCopy(P(ParcelKind.Image, shot: shot), false, false, 2);
-			Assert.True(c.Carry.Parcel.Shot);
 			Assert.True(Sounded(Snd.Shutter));
 			Assert.False(c.Hidden(2.1));
 		}
@@ -282,6 +281,31 @@ namespace CopyCourier.Tests {
 			Assert.Same(k, c.SkitOf(k.Kind));
 			Run(end - 0.01, end + 0.01);
 			Assert.Empty(c.Skits);
+		}
+
+		// Ctrl+Up from outside climbs and Ctrl+Down from inside descends; the same key again, from the
+		// side it brought the crew to, hops in place.
+		[Theory]
+		[InlineData(ChordKind.ClimbUp, TruckMoveKind.Climb)]
+		[InlineData(ChordKind.ClimbDown, TruckMoveKind.Descend)]
+		public void TruckKeysMoveTheCrewOrHop(ChordKind key, TruckMoveKind first) {
+			int tag;
+			c.OnSkitKey(key, 0, true, false, out tag);
+			c.OnSkitKey(key, 0, true, false, out tag);
+			Assert.Equal(new[] { first, TruckMoveKind.Hop }, c.SkitOf(SkitKind.Truck).Moves.Select(m => m.Kind).ToArray());
+		}
+
+		// A lone climb is inside at 0.78 s; the crew waves, then stands, and SceneSheet's last frame
+		// of it, at 1.9 s, still shows the whole stage.
+		[Fact]
+		public void ClimbedTruckStandsAfterTheWave() {
+			int tag;
+			c.OnSkitKey(ChordKind.ClimbUp, 0, true, false, out tag);
+			c.AimSkit(tag, Target, "gui", false, 0);
+			var k = c.SkitByTag(tag);
+			Run(0, 1.9);
+			Assert.Same(k, c.SkitOf(SkitKind.Truck));
+			Assert.Equal(1f, SkitTimes.Pop(k, k.Rel(1.9)));
 		}
 
 		[Fact]

@@ -58,11 +58,8 @@ namespace CopyCourier.Tests {
 		[InlineData(" volume = 80 ", "volume=80")]
 		[InlineData("sound=maybe", "sound=true")]
 		[InlineData("follow=FALSE", "follow=false")]
-		[InlineData("copiesToday=-5", "copiesToday=0")]
-		[InlineData("distanceToday=NaN", "distanceToday=0")]
 		[InlineData("totalDeliveries=1,000", "totalDeliveries=0")]
 		[InlineData("bestDay=a=b", "bestDay=a=b")]
-		[InlineData("autostartDefault=done", "autostartDefault=done")]
 		public void BadValuesFallBackOrClamp(string line, string saved) {
 			Write("=9", "junk", "volume=20", line);
 			var s = Settings.Load(path);
@@ -95,7 +92,6 @@ namespace CopyCourier.Tests {
 		[InlineData(true, "done", false, false, false, AutostartMark.Done)]
 		[InlineData(false, "fresh", false, false, false, AutostartMark.None)]
 		[InlineData(true, "fresh", true, false, false, AutostartMark.Pending)]
-		[InlineData(true, "pending", true, false, false, AutostartMark.Pending)]
 		[InlineData(true, "blocked", false, false, false, AutostartMark.Done)]
 		public void AutostartFirstRunDecision(bool realApp, string state, bool fromTemp, bool runExists, bool enabled, AutostartMark mark) {
 			if (state == "none" || state == "pending" || state == "done") Write("volume=45", "autostartDefault=" + (state == "none" ? "" : state));

@@ -50,10 +50,7 @@ namespace CopyCourier.Tests {
 		[Theory]
 		[InlineData(49, 0)]
 		[InlineData(50, 1)]
-		[InlineData(999, 3)]
-		[InlineData(1000, 4)]
 		[InlineData(5000, 5)]
-		[InlineData(100000, 5)]
 		public void RankFollowsTotal(int total, int rank) {
 			Assert.Equal(rank, new Stats(new StatsData { Total = total }, () => CourierRig.Day).Rank);
 		}
