@@ -45,7 +45,10 @@ namespace CopyCourier.Tests {
 		}
 
 		void With(Action body, params string[] args) {
-			OnUi(() => { try { Open(args); body(); } finally { Close(); } }).GetAwaiter().GetResult();
+			Task t = OnUi(() => { try { Open(args); body(); } finally { Close(); } });
+			// An earlier App that never ended holds the thread: that fails here rather than hangs.
+			Assert.True(SpinWait.SpinUntil(() => t.IsCompleted, 60000), "the UI thread is held");
+			t.GetAwaiter().GetResult();
 		}
 
 		void Open(string[] args) {
@@ -144,6 +147,13 @@ namespace CopyCourier.Tests {
 
 		void Click(params string[] path) { Item(path).PerformClick(); }
 
+		// Clicks an item that saves what it sets.
+		void Saved(params string[] path) {
+			string before = File.Exists(ini) ? File.ReadAllText(ini) : "";
+			Click(path);
+			Assert.NotEqual(before, File.ReadAllText(ini));
+		}
+
 		void Post(int command) {
 			string postmsg = Path.Combine(Path.GetDirectoryName(typeof(AppTests).Assembly.Location), "postmsg");
 			Run(postmsg, status.Handle + " " + StatusWindow.WM_TEST + " " + command + " 0");
@@ -212,21 +222,20 @@ namespace CopyCourier.Tests {
 		[Fact]
 		public void TrayMenuItemsSetSayAndSave() {
 			With(() => {
-				Click("일시정지");
+				Saved("일시정지");
 				Assert.Equal("true", S("paused"));
 				Assert.True(Item("일시정지").Checked);
-				Click("일시정지");
+				Saved("일시정지");
 				foreach (string text in new[] { "커서 따라다니기", "단축키 장면", "전체 화면에서 쉬기", "화면 공유·녹화에서 숨기기" }) {
 					bool on = Item(text).Checked;
-					Click(text);
+					Saved(text);
 					Assert.NotEqual(on, Item(text).Checked);
 				}
 				Assert.Equal("true", S("capture"));
-				Click("소리", "끄기");
+				Saved("소리", "끄기");
 				Assert.True(Item("소리", "끄기").Checked);
-				Assert.False(Settings.Load(ini).Sound);
-				Click("소리", "크게");
-				Click("소포 크기", "크게");
+				Saved("소리", "크게");
+				Saved("소포 크기", "크게");
 				Assert.True(Item("소포 크기", "크게").Checked);
 				Settings saved = Settings.Load(ini);
 				Assert.Equal(new object[] { false, false, false, false, true, true, Settings.VolumeChoices[2], 3 },
@@ -277,7 +286,7 @@ namespace CopyCourier.Tests {
 			Func<string> line = () => Run("xdotool", "getwindowname " + Run("xdotool", "search --name ^fast=").Split('\n')[0]);
 			Task first = OnUi(() => main.Invoke(null, new object[] { new[] { "--settings", ini, "--instance", instance, "--status", "--demo" } }));
 			try {
-				Until(() => S("px", line()) != "" && S("px", line()) != "-1");
+				Until(() => S("px", line()) is string px && px != "" && px != "-1");
 				Until(() => S("px", line()) == "-1");
 				Assert.True(start(new[] { "--instance", instance }));
 				Until(() => S("px", line()) != "-1");
@@ -312,19 +321,20 @@ namespace CopyCourier.Tests {
 			}, "--diag");
 		}
 
-		// With --only a copy key and a copy in another window make no parcel; in a matching one they do.
+		// With --only a cut key and a copy in another window make no parcel, and the key does not
+		// carry over to a copy in a matching window.
 		[Fact]
-		public void OnlyTakesCopiesInWindowsWhoseTitleMatches() {
+		public void OnlyTakesKeysAndCopiesInWindowsWhoseTitleMatches() {
 			With(() => {
-				Key("ctrl+c");
+				Key("ctrl+x");
 				Copy("elsewhere");
 				Wait(500);
 				Assert.Equal(new[] { "0", "None" }, new[] { S("copies"), S("kind") });
 				Run("xdotool", "set_window --name \"Editor work\" " + win);
-				Key("ctrl+c");
+				// The key was pressed in the other window, so this copy is no cut.
 				Copy("here");
 				Until(() => S("copies") == "1");
-				Assert.Equal("0", S("incoming"));
+				Assert.Equal("false", S("cut"));
 			}, "--only", "Editor");
 		}
 	}
