@@ -745,7 +745,8 @@ API int SHQueryUserNotificationState(int *state) {          /* busy while the fo
 	    && XTranslateCoordinates(d, W(fg), a.root, -a.border_width, -a.border_width, &x, &y, &child))
 		busy = x <= 0 && y <= 0 && x + a.width + 2 * a.border_width >= r.width && y + a.height + 2 * a.border_width >= r.height;
 	if (d && fg && !busy && (s = (Atom *)prop(d, W(fg), "_NET_WM_STATE", &type, &n))) {
-		for (unsigned long i = 0; i < n; i++) busy |= s[i] == XInternAtom(d, "_NET_WM_STATE_FULLSCREEN", False);
+		Atom full = XInternAtom(d, "_NET_WM_STATE_FULLSCREEN", False);
+		for (unsigned long i = 0; i < n; i++) busy |= s[i] == full;
 		XFree(s);
 	}
 	pthread_mutex_unlock(&mu);
