@@ -489,7 +489,7 @@ namespace CopyCourier
             var u = now - d.Landed;
             if (u >= OpenAt) s.Opened = true;
             if (u >= FlapsOffAt) s.FlapsOff = true;
-            if (u >= StampAt(d) + SlamTime) s.Hit = true;
+            if (u >= StampAt(d) + (d.Style == DeliveryStyle.Full ? SlamTime : 0.1)) s.Hit = true;
             if (u >= BannerAt) s.Bannered = true;
         }
 
@@ -610,8 +610,8 @@ namespace CopyCourier
                 float ss = (float)(full ? 2.6 + -1.6 * Ease.OutBack(kt / SlamTime) : 1.8 + -0.8 * Ease.OutBack(kt / 0.1));
                 float y = Above(med.Y, stamp, StampTilt, ss * vis * shrink, floor);
                 over.Add(Placed.Of(vis < 0.6f ? stamp.Dim : stamp, med.X, y, StampTilt, ss * vis * shrink));
-                // Impact fires once, when the slam ends. Skip uses StampAt + SlamTime for the same
-                // flag while hidden.
+                // Impact fires once, when the slam ends. Skip uses the same threshold after StampAt
+                // for the same flag while hidden.
                 if (kt >= (full ? SlamTime : 0.1) && !st.Hit) { st.Hit = true; Impact(d, med, stamp, s, full); }
             }
 
