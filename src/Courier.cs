@@ -143,7 +143,7 @@ namespace CopyCourier {
       Carry.State = CarryState.PickUp;
       Carry.Since = now;
       Carry.PickedAt = now;
-      // This matches the pickup ramp at zero elapsed time, which starts at FullStampAt (0.2).
+      // This matches the pickup ramp at zero elapsed time, which starts at 0.2.
       Carry.Pop = 0.2f;
       Carry.Spring.Omega = Look.Omega(Look.ShapeOf(p.Kind, p.Big, p.Cut));
       // The spring is snapped so it starts on its target instead of flying in from elsewhere.
@@ -318,7 +318,7 @@ namespace CopyCourier {
       switch (c.State) {
         case CarryState.PickUp:
           // Pop grows from 0.2 to 1 over PickupTime; at 0.175 s it is 0.2 + 0.8 × 0.5 = 0.6.
-          c.Pop = (float)Math.Min(1, FullStampAt + (1 - FullStampAt) * (now - c.Since) / PickupTime);
+          c.Pop = (float)Math.Min(1, 0.2 + 0.8 * (now - c.Since) / PickupTime);
           c.Spring.Step(FollowTarget(c.Parcel, world.Cursor()), dt);
           if (now - c.Since >= PickupTime) {
             c.Pop = 1;
@@ -337,7 +337,7 @@ namespace CopyCourier {
           var p = Motion.Lerp(c.From, c.To, Motion.EaseInOut(t));
           // The arc is 4t(1−t), peaking halfway at 0.25 × distance but never above 120. Points 400
           // px apart give a 100 px peak; 600 px apart give 120.
-          float lift = (float)(Math.Min(120, AimTimeout * Motion.Distance(c.From, c.To)) * 4 * t * (1 - t));
+          float lift = (float)(Math.Min(120, 0.25 * Motion.Distance(c.From, c.To)) * 4 * t * (1 - t));
           c.Spring.Pos = new PointF(p.X, p.Y - lift);
           // The position is set directly here, so the spring must not count as settled.
           c.Spring.Settled = false;
@@ -473,7 +473,7 @@ namespace CopyCourier {
       var here = Motion.At(d.From, d.V0, d.G, t);
       // The flight restarts from the current point with the time left, but never less than 0.12 s.
       // At 0.45 s into a 0.5 s flight, 0.12 s remains.
-      double left = Math.Max(BellAfterStamp, d.FlightTime - t);
+      double left = Math.Max(0.12, d.FlightTime - t);
       d.From = here;
       d.AimedAt = now;
       d.FlightTime = left;
@@ -640,7 +640,7 @@ namespace CopyCourier {
       // Each press adds three items 0.28 s apart. It is refused while six are unlanded, or if the
       // total would pass 24. A fresh skit gets items at 0.12, 0.40 and 0.68.
       if (!fresh && (k.Unlanded(rel) >= 6 || k.Items.Count + 3 > 24)) return false;
-      double at = fresh ? BellAfterStamp : Math.Max(rel, k.Items[k.Items.Count - 1] + 0.28);
+      double at = fresh ? 0.12 : Math.Max(rel, k.Items[k.Items.Count - 1] + 0.28);
       for (int i = 0; i < 3; i++) k.Items.Add(at + i * 0.28);
       return true;
     }
@@ -664,7 +664,7 @@ namespace CopyCourier {
     static bool AddThrow(Skit k, double rel, bool fresh) {
       // At most three throws may be in the air; each later one follows 0.3 s after the last.
       if (!fresh && k.Unlanded(rel) >= 3) return false;
-      k.Items.Add(fresh ? BellAfterStamp : Math.Max(rel, k.Items[k.Items.Count - 1] + 0.3));
+      k.Items.Add(fresh ? 0.12 : Math.Max(rel, k.Items[k.Items.Count - 1] + 0.3));
       return true;
     }
 

@@ -20,9 +20,7 @@ namespace CopyCourier
         const float EdgeMargin = 4f;
         /// <summary>
         /// Seconds after landing: the box opens at 0.07, its flaps come off at 0.19, the count
-        /// label appears at 0.32 and the banner at 0.45. These constants are also reused below as
-        /// plain durations, so changing one also changes carry pop, particle lives and fade
-        /// lengths.
+        /// label appears at 0.32 and the banner at 0.45.
         /// </summary>
         public const double OpenAt = 0.07;
         public const double FlapsOffAt = 0.19;
@@ -30,8 +28,7 @@ namespace CopyCourier
         public const double LabelAt = 0.32;
         public const double BannerAt = 0.45;
         /// <summary>
-        /// The landing squash ends here (0.05 hold + 0.15 spring), a full delivery's stamp waits
-        /// this long, and the final fade takes this long.
+        /// The final fade of a show takes this long.
         /// </summary>
         public const double OutTime = 0.2;
         const float StampTilt = -0.21f;
@@ -166,16 +163,16 @@ namespace CopyCourier
             float pop = 1f, tilt = 0f;
             if (k.State == CarryState.PickUp)
             {
-                // u is normalised over the 0.35 s arrival. pop is OutTime + 0.8·ease, so when the
+                // u is normalised over the 0.35 s arrival. pop is 0.2 + 0.8·ease, so when the
                 // ease reaches 1 pop is 0.2 + 0.8 = 1.0. The 0.05 floor keeps the sprite from
                 // scaling to zero.
-                double u = (now - k.Since) / 0.35;
-                pop = (float)Math.Max(0.05, OutTime + 0.8 * Ease.OutBack(u * 1.4));
+                double u = (now - k.Since) / Courier.PickupTime;
+                pop = (float)Math.Max(0.05, 0.2 + 0.8 * Ease.OutBack(u * 1.4));
                 // Runs on the first arriving frame only, because carryId is set to this parcel
                 // just below.
                 if (p.Id != carryId) PickupBits(p, k.Pos, scale, shape);
             }
-            else if (k.State == CarryState.Parking) pop = (float)(1.0 - 0.65 * Ease.InQuad((now - k.Since) / BannerAt));
+            else if (k.State == CarryState.Parking) pop = (float)(1.0 - 0.65 * Ease.InQuad((now - k.Since) / Courier.ParkTime));
             else tilt = k.Spring.Tilt;               // the elastic follow
             carryId = p.Id;
 
@@ -193,7 +190,7 @@ namespace CopyCourier
             // alpha is 235 × 0.5 ≈ 117.
             if (u < TapeAt) return;
             float h = (float)Ease.OutCubic((u - TapeAt) / TapeRun);
-            int a = (int)(235 * (1 - Ease.Clamp01((u - TapeAt - TapeRun) / (0.35 - TapeAt - TapeRun))));
+            int a = (int)(235 * (1 - Ease.Clamp01((u - TapeAt - TapeRun) / (Courier.PickupTime - TapeAt - TapeRun))));
             // Strips fainter than alpha 10 are not worth a polygon.
             if (a < 10) return;
             foreach (var poly in ParcelArt.FrontTape(shape, ArtCache.Snap(s), h)) under.Add(new Placed
@@ -219,7 +216,7 @@ namespace CopyCourier
                     q.Vx = (i < 2 ? -1 : 1) * (80 + rnd.NextDouble() * 140) * s;
                     q.Vy = -(160 + rnd.NextDouble() * 200) * s;
                     q.Gravity = 1300 * s;
-                    q.Life = BannerAt + rnd.NextDouble() * OutTime;
+                    q.Life = 0.45 + rnd.NextDouble() * 0.2;
                     World.Add(q);
                 }
             }
@@ -494,10 +491,10 @@ namespace CopyCourier
         }
 
         /// <summary>
-        /// A full delivery waits OutTime (0.2 s) after landing before the stamp comes down; the
-        /// others are stamped at once.
+        /// A full delivery waits Courier.FullStampAt (0.2 s) after landing before the stamp comes
+        /// down; the others are stamped at once.
         /// </summary>
-        static double StampAt(Delivery d) { return d.Style == DeliveryStyle.Full ? OutTime : 0; }
+        static double StampAt(Delivery d) { return d.Style == DeliveryStyle.Full ? Courier.FullStampAt : 0; }
 
         static Shape ShapeOf(Delivery d)
         {
@@ -565,10 +562,10 @@ namespace CopyCourier
             float w = size.Width * s * Small(d), h = size.Height * s * Small(d);
             bool full = d.Style == DeliveryStyle.Full;
 
-            // Landing: impact squash, then spring back.
+            // Landing: impact squash for 0.05 s, then spring back over 0.15.
             float sx = 1f, sy = 1f;
             if (u < 0.05)           { sx = 1.25f; sy = 0.75f; }
-            else if (u < OutTime)   { float k = (float)Ease.OutBack((u - 0.05) / 0.15); sx = 1.25f - 0.25f * k; sy = 0.75f + 0.25f * k; }
+            else if (u < 0.2)       { float k = (float)Ease.OutBack((u - 0.05) / 0.15); sx = 1.25f - 0.25f * k; sy = 0.75f + 0.25f * k; }
 
             // Only full, non-registered parcels burst open. A registered one only puffs, and
             // compact envelopes do nothing on open.
@@ -782,7 +779,7 @@ namespace CopyCourier
                 q.Gravity = 1300 * s;
                 // Lives are staggered by 0.008 per bit, so with 22 bits the last one lives up to
                 // 0.176 s longer.
-                q.Life = BannerAt + rnd.NextDouble() * 0.3 + i * 0.008;
+                q.Life = 0.45 + rnd.NextDouble() * 0.3 + i * 0.008;
                 World.Add(q);
             }
         }
@@ -964,7 +961,7 @@ namespace CopyCourier
                 // Puffs are spread from t = −1 to 1. A single puff sits at 0, which also avoids
                 // dividing by n − 1 = 0.
                 float t = n == 1 ? 0 : i * 2f / (n - 1) - 1;
-                var q = Puff(st.X(lx + t * size * 1.4f), st.Y(ly - 1), 1.5f * st.S, size * st.S, LabelAt + rnd.NextDouble() * 0.1, 175);
+                var q = Puff(st.X(lx + t * size * 1.4f), st.Y(ly - 1), 1.5f * st.S, size * st.S, 0.32 + rnd.NextDouble() * 0.1, 175);
                 q.Vx = (st.M ? -t : t) * 40f * st.S;
                 q.Vy = -(10 + rnd.NextDouble() * 18f) * st.S;
                 q.Drag = 3;

@@ -33,8 +33,7 @@ namespace CopyCourier
         public const float BinH = 15f;
 
         /// <summary>
-        /// The rear opening of the cargo box runs from DoorTop down to BeltTop + 4, that is from
-        /// -64 to -21.
+        /// The rear opening of the cargo box runs from DoorTop down to -21.
         /// </summary>
         internal const float DoorTop = -64f;
         internal const float HeaderLeft = -14f;   // 운전석 뒷면이자 화물칸 앞면
@@ -132,7 +131,7 @@ namespace CopyCourier
                 // 측면 차체와 옆문
                 Poly(g, BodySide, 1.3f, new[] { new PointF(HeaderLeft, -68), new PointF(-44, -63), new PointF(-44, -20), new PointF(HeaderLeft, -16) });
                 Poly(g, Color.FromArgb(255, 0x2C, 0xA8, 0x92), 0, new[] { new PointF(HeaderLeft, -40), new PointF(-44, -39.5f), new PointF(-44, -35.5f), new PointF(HeaderLeft, -35.5f) });
-                Poly(g, Door, 1.3f, new[] { new PointF(HeaderLeft, -68), new PointF(BeltTop, -66.2f), new PointF(BeltTop, -19.2f), new PointF(HeaderLeft, -16) });
+                Poly(g, Door, 1.3f, new[] { new PointF(HeaderLeft, -68), new PointF(-25f, -66.2f), new PointF(-25f, -19.2f), new PointF(HeaderLeft, -16) });
                 Line(g, Handle, 1.3f, -22f, -48f, -22f, -36f);
                 Wheel(g, -35f, -8f, 5.2f, 6.5f);
 
@@ -141,7 +140,7 @@ namespace CopyCourier
                 Poly(g, Color.FromArgb(255, 0x2C, 0xA8, 0x92), 0, R(HeaderLeft, -68f, 32f, -65f));
 
                 // 열린 꽁무니
-                Poly(g, Interior, 0, R(-10f, DoorTop, 28f, BeltTop + 4f));
+                Poly(g, Interior, 0, R(-10f, DoorTop, 28f, -21f));
                 Poly(g, BackWall, 0, R(-4, -57, 22, -29));
                 {
                     var d = new Pen(Color.FromArgb(255, 0x28, 0x2B, 0x34), 0.8f);
@@ -151,7 +150,7 @@ namespace CopyCourier
                     finally { if (d != null) d.Dispose(); }
                 }
                 Poly(g, Floor, 0, new[] { new PointF(-10, -21), new PointF(28, -21), new PointF(22, -29), new PointF(-4, -29) });
-                Line(g, Color.FromArgb(255, 120, 90, 60), 0.7f, -7f, BeltTop, 15f + 10f, BeltTop);
+                Line(g, Color.FromArgb(255, 120, 90, 60), 0.7f, -7f, -25f, 25f, -25f);
                 {
                     var p = new Pen(ParcelArt.Ink, 1.3f);
                     try { g.DrawRectangle(p, -10, -64, 38, 43); }
