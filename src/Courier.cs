@@ -454,7 +454,7 @@ namespace CopyCourier {
       if (d.Style == DeliveryStyle.Express) { d.Pos = target; Land(d, now); return; }
       double dist = Motion.Distance(d.From, target);
       d.FlightTime = d.LongDistance ? LongFlight : Motion.FlightTime(dist);
-      d.G = 2400f * s;
+      d.G = Motion.Gravity * s;
       d.V0 = Motion.Launch(d.From, target, d.FlightTime, d.G);
       d.AimedAt = now;
       d.Phase = DeliveryPhase.Flying;
@@ -608,7 +608,7 @@ namespace CopyCourier {
       double rel = skit.Rel(now);
       // A key pressed in the last 0.22 s of a running skit records its current pop, so the skit
       // revives from that size.
-      float pop = !fresh && !skit.Aiming && rel > skit.End - 0.22 ? SkitTimes.Pop(skit, rel) : 1;
+      float pop = !fresh && !skit.Aiming && rel > skit.End - SkitTimes.PopOut ? SkitTimes.Pop(skit, rel) : 1;
 
       bool added;
       switch (kind) {
@@ -655,7 +655,7 @@ namespace CopyCourier {
       m.Kind = up ? (m.FromInside ? TruckMoveKind.Hop : TruckMoveKind.Climb)
                   : (m.FromInside ? TruckMoveKind.Descend : TruckMoveKind.Hop);
       // Moves queue back to back, and the first one starts at 0.16.
-      double after = k.Moves.Count == 0 ? 0.16 : k.Moves[k.Moves.Count - 1].EndsAt;
+      double after = k.Moves.Count == 0 ? SkitTimes.PopIn : k.Moves[k.Moves.Count - 1].EndsAt;
       m.At = Math.Max(rel, after);
       k.Moves.Add(m);
       return true;

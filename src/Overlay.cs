@@ -55,7 +55,7 @@ namespace CopyCourier
             // A 1x1 off-screen placeholder. Present supplies the real position and size.
             Bounds = new Rectangle(-32000, -32000, 1, 1);
             Text = "CopyCourier.Overlay";
-            timer.Interval = 15;
+            timer.Interval = (int)TimerMode.Fast;
             timer.Tick += delegate { Tick(); };
         }
 
@@ -134,15 +134,15 @@ namespace CopyCourier
         {
             int mode = (int)courier.Mode(now);
             // A busy scene keeps the live cadence unless the overlay is quiet.
-            if (scene.Busy && !Quiet) mode = 15;
+            if (scene.Busy && !Quiet) mode = (int)TimerMode.Fast;
             // Mode is the timer interval in milliseconds, and 0 means nothing to animate. Stop
             // runs only if something is still running or visible, so repeated idle kicks do not
             // release the surface or raise WentIdle again.
             if (mode == 0) { if (timer.Enabled || shown) Stop(); return; }
             // timeBeginPeriod and timeEndPeriod must pair up. fineTimer records that one call is
             // outstanding, so the 1 ms resolution is requested only while the 15 ms cadence runs.
-            if (mode == 15 && !fineTimer) { Native.timeBeginPeriod(1); fineTimer = true; }
-            if (mode != 15 && fineTimer) { Native.timeEndPeriod(1); fineTimer = false; }
+            if (mode == (int)TimerMode.Fast && !fineTimer) { Native.timeBeginPeriod(1); fineTimer = true; }
+            if (mode != (int)TimerMode.Fast && fineTimer) { Native.timeEndPeriod(1); fineTimer = false; }
             // Assigned only when the interval actually changes.
             if (timer.Interval != mode) timer.Interval = mode;
             if (!timer.Enabled) timer.Start();

@@ -1037,7 +1037,7 @@ namespace CopyCourier
                 float floorY = Look.ShapeSize(sh).Height * 0.5f;
                 float x = -50 + speed * (float)age;
                 float pop = (float)Math.Min(1, Ease.OutBack(age / 0.1));
-                SortParcelAt(i, st, ps, x, -25 - floorY / 2 * pop, 0, pop, pop);
+                SortParcelAt(i, st, ps, x, TruckArt.BeltTop - floorY / 2 * pop, 0, pop, pop);
             }
             for (int b = 0; b < 3; b++) Put(art.Bin(b, false, s), st, TruckArt.BinX[b], 0, 0, 1, 1);
             for (int i = 0; i < n; i++)
@@ -1094,7 +1094,7 @@ namespace CopyCourier
             if (a < 0.06)
             {
                 double t = a / 0.06;
-                float beltY = -25 - item / 2;
+                float beltY = TruckArt.BeltTop - item / 2;
                 // The catch lasts 0.06 s: x accelerates as t³ while y eases out, so the parcel
                 // lifts before it slides to the hands.
                 c = new PointF(SortCatchX + (SortHands.X - SortCatchX) * (float)(t * t * t), beltY + (SortHands.Y - beltY) * (float)Ease.OutCubic(t));
@@ -1197,7 +1197,7 @@ namespace CopyCourier
                 // none has ended.
                 foreach (var q in k.Moves) if (q.EndsAt <= rel) since = rel - q.EndsAt;
                 // After arriving inside, the crew waves from 0.08 to 0.7 s after the move ends.
-                if (inside && since >= 0.08 && since < 0.7) pose = Waving(rel);
+                if (inside && since >= 0.08 && since < SkitTimes.Wave) pose = Waving(rel);
                 return;
             }
             var m = k.Moves[i];
@@ -1262,7 +1262,7 @@ namespace CopyCourier
             float r = faceLeft ? feet.X - box.Left : feet.X + box.Right;
             // The head counts as under the roof only when it overlaps x from −14 to 47 and reaches
             // above y = −63.5.
-            return r > -14f && l < 47f && feet.Y + CrewArt.Top(pose) < -63.5f;
+            return r > TruckArt.HeaderLeft && l < TruckArt.HeaderRight && feet.Y + CrewArt.Top(pose) < -63.5f;
         }
 
         void ThrowFrame(Skit k, Stage st, double rel, double prev)

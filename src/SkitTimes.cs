@@ -12,13 +12,13 @@ namespace CopyCourier {
     /// The crew waves this long after the last thing lands or the last move ends; a truck stage
     /// then stands as long again, with its crew standing where the last move left it.
     /// </summary>
-    const double Wave = 0.7;
+    public const double Wave = 0.7;
     /// <summary>
     /// A landed box stays while the crew waves, fading over its last 0.18 s.
     /// </summary>
     public const double BoxGone = LandT + Wave;
-    const double PopIn = 0.16;                 // the first move starts when the stage is in
-    const double PopOut = 0.22;                // the window in which Courier revives a skit
+    public const double PopIn = 0.16;          // the first move starts when the stage is in
+    public const double PopOut = 0.22;         // the window in which Courier revives a skit
 
     /// <summary>
     /// A climb ends inside at 0.62, a descent lands at 0.42 and stands at 0.54, a hop lands at 0.28.

@@ -232,9 +232,9 @@ namespace CopyCourier {
     // Shift/Ctrl/Alt、CapsLock、Win、NumLock、ScrollLock 及其左右专用码.
     public static bool IsModifier(int vk) {
       switch (vk) {
-        case 16: case 17: case 18: case 20: case 91: case 92:
-        case 144: case 145:
-        case 160: case 161: case 162: case 163: case 164: case 165:
+        case VK.Shift: case VK.Control: case VK.Menu: case VK.Capital: case VK.LWin: case VK.RWin:
+        case VK.NumLock: case VK.Scroll:
+        case VK.LShift: case VK.RShift: case VK.LControl: case VK.RControl: case VK.LMenu: case VK.RMenu:
           return true;
         default:
           return false; } }
@@ -243,29 +243,29 @@ namespace CopyCourier {
       int vk = k.Vk;
       // Modifiers are checked first so a bare Ctrl or Shift press is never Typing.
       if (IsModifier(vk)) return ChordKind.Modifier;
-      if (vk == 44) return ChordKind.Screenshot; // PrintScreen
+      if (vk == VK.Snapshot) return ChordKind.Screenshot; // PrintScreen
       if (k.Win) {
         // Win+Shift+S
-        if (vk != 83 || !k.Shift || k.Ctrl || k.Alt) return ChordKind.None;
+        if (vk != VK.S || !k.Shift || k.Ctrl || k.Alt) return ChordKind.None;
         return ChordKind.Screenshot; }
       // Any Alt chord is ignored, including Ctrl+Alt, because Alt is tested before Ctrl.
       if (k.Alt) return ChordKind.None;
       if (k.Ctrl) {
-        if (vk == 86) return ChordKind.Paste;                          // V
-        if (vk == 67) return ChordKind.Copy;                           // C
+        if (vk == VK.V) return ChordKind.Paste;
+        if (vk == VK.C) return ChordKind.Copy;
         // V and C count with or without Shift, but Ctrl+Shift+X falls through to Typing.
-        if (vk == 88 && !k.Shift) return ChordKind.Cut;                // X
-        // Requiring the extended flag keeps numpad 0 with NumLock off, which shares code 45, from
-        // counting as Copy.
-        if (vk == 45 && k.Extended && !k.Shift) return ChordKind.Copy; // Insert
-        if (vk == 70) return ChordKind.Sort;                           // F
-        if (vk == 38) return ChordKind.ClimbUp;                        // Up
-        if (vk == 40) return ChordKind.ClimbDown;                      // Down
-        if (vk == 13) return ChordKind.Throw;                          // Enter
+        if (vk == VK.X && !k.Shift) return ChordKind.Cut;
+        // Requiring the extended flag keeps numpad 0 with NumLock off, which shares VK.Insert,
+        // from counting as Copy.
+        if (vk == VK.Insert && k.Extended && !k.Shift) return ChordKind.Copy;
+        if (vk == VK.F) return ChordKind.Sort;
+        if (vk == VK.Up) return ChordKind.ClimbUp;
+        if (vk == VK.Down) return ChordKind.ClimbDown;
+        if (vk == VK.Return) return ChordKind.Throw;                   // Enter
         return ChordKind.Typing; }
-      if (k.Shift && k.Extended && vk == 45) return ChordKind.Paste;   // Shift+Insert
-      if (k.Shift && k.Extended && vk == 46) return ChordKind.Cut;     // Shift+Delete
-      if (vk == 13) return ChordKind.Throw;
+      if (k.Shift && k.Extended && vk == VK.Insert) return ChordKind.Paste;
+      if (k.Shift && k.Extended && vk == VK.Delete) return ChordKind.Cut;
+      if (vk == VK.Return) return ChordKind.Throw;
       return ChordKind.Typing; }
 
     // 剪切之后若又有一次普通复制落在窗口内, 这次就不算剪切.
@@ -285,11 +285,11 @@ namespace CopyCourier {
 
     public static int Specific(int vk, int scan, bool e0) {
       switch (vk) {
-        // Scan code 54 maps to 161 and every other code to 160. Ctrl and Alt use the extended flag
-        // instead.
-        case 16: return scan == 54 ? 161 : 160;
-        case 17: return e0 ? 163 : 162;
-        case 18: return e0 ? 165 : 164;
+        // Scan code 54 maps to RShift and every other code to LShift. Ctrl and Alt use the
+        // extended flag instead.
+        case VK.Shift: return scan == 54 ? VK.RShift : VK.LShift;
+        case VK.Control: return e0 ? VK.RControl : VK.LControl;
+        case VK.Menu: return e0 ? VK.RMenu : VK.LMenu;
         default: return vk; } }
 
     public KeyStroke Feed(int vk, int scan, bool e0, bool up, double now) {
@@ -302,10 +302,10 @@ namespace CopyCourier {
       if (!repeat) down[key] = now;
       return new KeyStroke {
         Vk = vk, Scan = scan, Extended = e0, Repeat = repeat, Time = now,
-        Shift = IsDown(160) || IsDown(161),
-        Ctrl = IsDown(162) || IsDown(163),
-        Alt = IsDown(164) || IsDown(165),
-        Win = IsDown(91) || IsDown(92) }; }
+        Shift = IsDown(VK.LShift) || IsDown(VK.RShift),
+        Ctrl = IsDown(VK.LControl) || IsDown(VK.RControl),
+        Alt = IsDown(VK.LMenu) || IsDown(VK.RMenu),
+        Win = IsDown(VK.LWin) || IsDown(VK.RWin) }; }
 
     public KeyStroke FeedReconciled(int vk, int scan, bool e0, bool up, double now, Func<int, bool> reallyDown) {
       // Only key-downs reconcile, and they do it before Feed, so a modifier whose release was lost
