@@ -162,9 +162,9 @@ namespace CopyCourier {
 		/// example, 121 entries with keep = 90 retires 31.
 		/// </summary>
 		void TrimOldest(int keep) {
-			List<KeyValuePair<string, Entry>> All = new List<KeyValuePair<string, Entry>>(entries);
-			All.Sort((a, b) => a.Value.Used.CompareTo(b.Value.Used));
-			for (int i = 0; i < All.Count - keep; i++) Retire(All[i].Key);
+			List<KeyValuePair<string, Entry>> all = new List<KeyValuePair<string, Entry>>(entries);
+			all.Sort((a, b) => a.Value.Used.CompareTo(b.Value.Used));
+			for (int i = 0; i < all.Count - keep; i++) Retire(all[i].Key);
 		}
 
 		// Disposal waits for FlushRetired: the sprite may still be in use.

@@ -647,7 +647,7 @@ namespace CopyCourier {
 
     static bool AddMove(Skit k, bool up, double rel, bool fresh) {
       // Besides the new move, at most one move may be playing or queued.
-      if (!fresh) { int came = k.Pending(rel) + (k.MoveAt(rel) < 0 ? 0 : 1); if (came > 1) return false; }
+      if (!fresh) { int queued = k.Pending(rel) + (k.MoveAt(rel) < 0 ? 0 : 1); if (queued > 1) return false; }
       var m = new TruckMove();
       m.FromInside = k.FinallyInside;
       // Up from outside climbs, and down from inside descends; otherwise the crew hops where it
@@ -684,8 +684,8 @@ namespace CopyCourier {
       if (!k.Aiming) {
         // A skit that went live on the mouse after timing out may be moved once, if a non-mouse
         // answer arrives within 0.28 s.
-        bool empty = k.TimedOut && src != "mouse" && k.Rel(now) < 0.28;
-        if (!empty) return false;
+        bool movable = k.TimedOut && src != "mouse" && k.Rel(now) < 0.28;
+        if (!movable) return false;
         k.TimedOut = false;
         Anchor(k, anchor, lineHeight, field, src);
         return true;

@@ -370,13 +370,13 @@ namespace CopyCourier
             float left = r.Left + r.Width * 0.04f;
             float w = r.Width * 0.92f, h = r.Height - feet;
             Fill(g, Pallet, Rect(r.Left, r.Bottom - feet, r.Width, feet * 0.42f)); // pallet base
-            float fg = r.Width * 0.16f;
+            float blockW = r.Width * 0.16f;
             // Blocks sit at 0, ½ and 1 of the free width, so the outer ones are flush with the
             // edges. Width 50 gives block width 8 and x = 0, 21, 42.
             foreach (float gf in new[] { 0.0f, 0.5f, 1.0f })
             {
-                float gx = r.Left + (r.Width - fg) * gf;
-                PointF[] feetPc = Rect(gx, r.Bottom - feet * 0.58f, fg, feet * 0.58f);
+                float gx = r.Left + (r.Width - blockW) * gf;
+                PointF[] feetPc = Rect(gx, r.Bottom - feet * 0.58f, blockW, feet * 0.58f);
                 Fill(g, Pallet, feetPc);
                 Outline(g, lw * 0.8f, feetPc);
             }
@@ -559,7 +559,7 @@ namespace CopyCourier
                         TapeStrip(g, Rect(r.X, r.Y, w, h), true, Tape, w);
                         Outline(g, lw * 0.6f, Rect(r.X, r.Y, w, h));
                         break;
-                    default: // coin
+                    default: // Peanut
                         using (var path = new GraphicsPath())
                         using (var b = new SolidBrush(Color.FromArgb(255, 247, 238, 214)))
                         using (var p = new Pen(Color.FromArgb(220, 170, 148, 100), lw * 0.7f))

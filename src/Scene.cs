@@ -596,20 +596,20 @@ namespace CopyCourier
             var mon = c.MonitorAt(d.Target);
             // The stamp starts over the right quarter of the parcel, then is lifted off the floor
             // and fitted to the monitor before any slam scale is applied.
-            var med = new PointF(d.Target.X + w * 0.25f, land.Y - h / 2f + (full ? 6 : 0) * s - stamp.Height * (full ? 0.42f : 0.5f));
-            med.Y = Above(med.Y, stamp, StampTilt, 1, floor);
+            var sc = new PointF(d.Target.X + w * 0.25f, land.Y - h / 2f + (full ? 6 : 0) * s - stamp.Height * (full ? 0.42f : 0.5f));
+            sc.Y = Above(sc.Y, stamp, StampTilt, 1, floor);
             int side;
-            float shrink = FitStamp(ref med, stamp, land, w, s, mon, floor, out side);
+            float shrink = FitStamp(ref sc, stamp, land, w, s, mon, floor, out side);
             if (kt >= 0)
             {
                 // Slam scale: 2.6 at kt = 0, falling to 1.0 where the ease reaches 1 over
                 // SlamTime. Compact cards go from 1.8 to 1.0 over 0.1 s.
                 float ss = (float)(full ? 2.6 + -1.6 * Ease.OutBack(kt / SlamTime) : 1.8 + -0.8 * Ease.OutBack(kt / 0.1));
-                float y = Above(med.Y, stamp, StampTilt, ss * vis * shrink, floor);
-                over.Add(Placed.Of(vis < 0.6f ? stamp.Dim : stamp, med.X, y, StampTilt, ss * vis * shrink));
+                float y = Above(sc.Y, stamp, StampTilt, ss * vis * shrink, floor);
+                over.Add(Placed.Of(vis < 0.6f ? stamp.Dim : stamp, sc.X, y, StampTilt, ss * vis * shrink));
                 // Impact fires once, when the slam ends. Skip uses the same threshold after StampAt
                 // for the same flag while hidden.
-                if (kt >= (full ? SlamTime : 0.1) && !st.Hit) { st.Hit = true; Impact(d, med, stamp, s, full); }
+                if (kt >= (full ? SlamTime : 0.1) && !st.Hit) { st.Hit = true; Impact(d, sc, stamp, s, full); }
             }
 
             if (full && u >= LabelAt && d.Today > 0)
@@ -622,7 +622,7 @@ namespace CopyCourier
                 over.Add(Placed.Of(vis < 0.6f ? lab.Dim : lab, lp.X, lp.Y, 0, pop * vis));
             }
 
-            Banner(d, st, med, stamp.Height / 2f * shrink, Across(stamp, StampTilt, shrink), s, u, vis, mon, floor);
+            Banner(d, st, sc, stamp.Height / 2f * shrink, Across(stamp, StampTilt, shrink), s, u, vis, mon, floor);
         }
 
         /// <summary>The rank-up line: pops in above the stamp, with confetti, a short freeze and
@@ -874,8 +874,8 @@ namespace CopyCourier
                 // Updated before the pop check, so frames that are too faded to draw still advance
                 // the time.
                 skitSeen[k.Tag] = rel;
-                var st = new Stage { O = k.Place.Origin, S = ArtCache.Snap(k.Scale), F = SkitTimes.Pop(k, rel), M = k.Place.Mirror };
-                if (st.F <= 0.03f) continue;                   // gone or not yet in
+                var st = new Stage { Origin = k.Place.Origin, Scale = ArtCache.Snap(k.Scale), Pop = SkitTimes.Pop(k, rel), Mirror = k.Place.Mirror };
+                if (st.Pop <= 0.03f) continue;                   // gone or not yet in
                 switch (k.Kind)
                 {
                     case SkitKind.Sort: SortFrame(k, st, rel, prev); break;
@@ -911,16 +911,16 @@ namespace CopyCourier
 
         struct Stage
         {
-            public PointF O;
-            public float S;
-            public float F;
-            public bool M;
+            public PointF Origin;
+            public float Scale;
+            public float Pop;
+            public bool Mirror;
             /// <summary>
             /// Local coordinates are mirrored in x and scaled by both stage scale and pop, so a
             /// popping stage grows out of its origin.
             /// </summary>
-            public float X(float lx) { return O.X + (M ? -lx : lx) * S * F; }
-            public float Y(float ly) { return O.Y + ly * S * F; }
+            public float X(float lx) { return Origin.X + (Mirror ? -lx : lx) * Scale * Pop; }
+            public float Y(float ly) { return Origin.Y + ly * Scale * Pop; }
         }
 
         sealed class ShowState
@@ -941,9 +941,9 @@ namespace CopyCourier
         void Put(Sprite sp, Stage st, float lx, float ly, float angle, float sx, float sy, bool top)
         {
             // The dim sprite is used below pop 0.6, and angles flip with the mirror.
-            var p = Placed.Of(st.F < 0.6f ? sp.Dim : sp, st.X(lx), st.Y(ly), st.M ? -angle : angle, st.F);
-            p.Sx = sx * st.F;
-            p.Sy = sy * st.F;
+            var p = Placed.Of(st.Pop < 0.6f ? sp.Dim : sp, st.X(lx), st.Y(ly), st.Mirror ? -angle : angle, st.Pop);
+            p.Sx = sx * st.Pop;
+            p.Sy = sy * st.Pop;
             (top ? over : under).Add(p);
         }
 
@@ -951,7 +951,7 @@ namespace CopyCourier
         void Crew(Stage st, CrewPose pose, bool faceLeft, float lx, float ly, float sx, float sy)
         {
             // The facing is flipped when the stage is mirrored.
-            Put(art.Crew(pose, faceLeft != st.M, st.S), st, lx, ly, 0, sx, sy);
+            Put(art.Crew(pose, faceLeft != st.Mirror, st.Scale), st, lx, ly, 0, sx, sy);
         }
 
         void Dust(Stage st, float lx, float ly, int n, float size)
@@ -961,9 +961,9 @@ namespace CopyCourier
                 // Puffs are spread from t = −1 to 1. A single puff sits at 0, which also avoids
                 // dividing by n − 1 = 0.
                 float t = n == 1 ? 0 : i * 2f / (n - 1) - 1;
-                var q = Puff(st.X(lx + t * size * 1.4f), st.Y(ly - 1), 1.5f * st.S, size * st.S, 0.32 + rnd.NextDouble() * 0.1, 175);
-                q.Vx = (st.M ? -t : t) * 40f * st.S;
-                q.Vy = -(10 + rnd.NextDouble() * 18f) * st.S;
+                var q = Puff(st.X(lx + t * size * 1.4f), st.Y(ly - 1), 1.5f * st.Scale, size * st.Scale, 0.32 + rnd.NextDouble() * 0.1, 175);
+                q.Vx = (st.Mirror ? -t : t) * 40f * st.Scale;
+                q.Vy = -(10 + rnd.NextDouble() * 18f) * st.Scale;
                 q.Drag = 3;
                 World.Add(q);
             }
@@ -978,9 +978,9 @@ namespace CopyCourier
                 // The inner pair starts 1.1 sizes past the half-width and the outer pair 2.6, so
                 // the dust clears the landed box.
                 float x = half + size * (i < 2 ? 1.1f : 2.6f);
-                var q = Puff(st.X(lx + side * x), st.Y(-size * 0.7f), 1.2f * st.S, size * (i < 2 ? 1f : 0.8f) * st.S, 0.34 + rnd.NextDouble() * 0.08, 175);
-                q.Vx = (st.M ? -side : side) * (30 + 12 * (i / 2)) * st.S;
-                q.Vy = -(4 + rnd.NextDouble() * 6) * st.S;
+                var q = Puff(st.X(lx + side * x), st.Y(-size * 0.7f), 1.2f * st.Scale, size * (i < 2 ? 1f : 0.8f) * st.Scale, 0.34 + rnd.NextDouble() * 0.08, 175);
+                q.Vx = (st.Mirror ? -side : side) * (30 + 12 * (i / 2)) * st.Scale;
+                q.Vy = -(4 + rnd.NextDouble() * 6) * st.Scale;
                 q.Drag = 3;
                 World.Add(q);
             }
@@ -1011,7 +1011,7 @@ namespace CopyCourier
 
         void SortFrame(Skit k, Stage st, double rel, double prev)
         {
-            float s = st.S;
+            float s = st.Scale;
             float ps = s * SortParcel;
             int n = k.Items.Count;
             // Over the 0.62 s on the belt a parcel moves 95.16129 × 0.62 ≈ 59, from −50 to 9,
@@ -1137,12 +1137,12 @@ namespace CopyCourier
             Put(art.Parcel(sh, SortSticker(i), false, false, ps), st, x, y, angle, sx, sy);
 
             // A small dot in the bin's colour at the parcel's bottom corner, moving with it.
-            var size = Look.ShapeSize(sh); float k = 2.6f * st.S * st.F * Math.Min(sx, sy);
+            var size = Look.ShapeSize(sh); float k = 2.6f * st.Scale * st.Pop * Math.Min(sx, sy);
             float sag = -size.Width * 0.5f * 0.3f * sx, along = size.Height * 0.5f * 0.08f * sy;
             float ca = (float)Math.Cos(angle), sa = (float)Math.Sin(angle);
             under.Add(new Placed { Poly = new[] { new PointF(-k, -k), new PointF(k, -k), new PointF(k, k), new PointF(-k, k) },
                 Fill = TruckArt.BinColours[SortBin(i)],
-                X = st.X(x + sag * ca - along * sa), Y = st.Y(y + sag * sa + along * ca), Angle = st.M ? -angle : angle, Sx = 1, Sy = 1 });
+                X = st.X(x + sag * ca - along * sa), Y = st.Y(y + sag * sa + along * ca), Angle = st.Mirror ? -angle : angle, Sx = 1, Sy = 1 });
         }
 
         public static CrewPose SortPose(Skit k, double rel, out bool turned)
@@ -1166,7 +1166,7 @@ namespace CopyCourier
 
         void TruckFrame(Skit k, Stage st, double rel, double prev)
         {
-            Put(art.Truck(st.S), st, 0, 0, 0, 1, 1);
+            Put(art.Truck(st.Scale), st, 0, 0, 0, 1, 1);
             PointF feet; CrewPose pose; bool faceLeft; float sx, sy;
             TruckCrew(k, rel, out feet, out pose, out faceLeft, out sx, out sy);
             Crew(st, pose, faceLeft, feet.X, feet.Y, sx, sy);
@@ -1267,7 +1267,7 @@ namespace CopyCourier
 
         void ThrowFrame(Skit k, Stage st, double rel, double prev)
         {
-            float bs = st.S * ThrowBox;
+            float bs = st.Scale * ThrowBox;
             var box = art.Parcel(Shape.Box, Sticker.None, false, false, bs);
             for (int i = 0; i < k.Items.Count; i++)
             {
@@ -1305,8 +1305,8 @@ namespace CopyCourier
                 return;
             }
             // q ignores the stage pop for positions, so a box in flight does not slide toward the
-            // origin while the stage fades. Its size still follows st.F.
-            var q = st; q.F = 1;
+            // origin while the stage fades. Its size still follows st.Pop.
+            var q = st; q.Pop = 1;
             if (age < SkitTimes.LandT)
             {
                 // The flight runs from age 0.24 for 0.48 s, so v reaches 1 at age 0.72.
@@ -1314,22 +1314,22 @@ namespace CopyCourier
                 var held = CrewArt.HeldBox;
                 var rise = new PointF(held.X + 10, held.Y + 4);
                 var at = new PointF(x, -bh / 2);
-                var pZ = Motion.Lerp(rise, at, v);
+                var pos = Motion.Lerp(rise, at, v);
                 // The arc height is 176·v(1 − v), peaking at 44 when v = 0.5, with one full spin
                 // on the way.
-                float lift = pZ.Y - (float)(176 * v * (1 - v));
-                Put(st.F < 0.6f ? box.Dim : box, q, pZ.X, lift, (float)(Math.PI * 2 * v), st.F, st.F, true);
+                float lift = pos.Y - (float)(176 * v * (1 - v));
+                Put(st.Pop < 0.6f ? box.Dim : box, q, pos.X, lift, (float)(Math.PI * 2 * v), st.Pop, st.Pop, true);
                 double was = prev - k.Items[j];
                 // One puff each time age crosses a 0.05 s boundary, counted only once the previous
                 // frame was also in flight.
                 if (was >= 0.24
                     && Math.Floor(age / 0.05) != Math.Floor(was / 0.05))
-                    World.Add(Puff(q.X(pZ.X), q.Y(lift), 1.2f * st.S, 2.6f * st.S, 0.24, 200));
+                    World.Add(Puff(q.X(pos.X), q.Y(lift), 1.2f * st.Scale, 2.6f * st.Scale, 0.24, 200));
                 return;
             }
             double u = age - SkitTimes.LandT;
             float reach = Look.ShapeSize(Shape.Box).Width * ThrowBox / 2 * 1.25f;
-            if (Passed(prev, rel, k.Items[j] + SkitTimes.LandT)) DustBeside(q, x, reach * st.F, 4);
+            if (Passed(prev, rel, k.Items[j] + SkitTimes.LandT)) DustBeside(q, x, reach * st.Pop, 4);
             float sx = 1, sy = 1, lx = x; float drop = 0, angle = 0;
             // Landing: squash for 0.05 s, spring back over 0.08 s, then a 7-pixel hop while
             // sliding 6 right with a tilt, and rest 6 right of the landing spot.
@@ -1348,7 +1348,7 @@ namespace CopyCourier
             }
             else lx += 6;
             // The box fades over the last 0.18 s before SkitTimes.BoxGone.
-            float fade = (float)(1.0 - Ease.InQuad((age - (SkitTimes.BoxGone - 0.18)) / 0.18)) * st.F;
+            float fade = (float)(1.0 - Ease.InQuad((age - (SkitTimes.BoxGone - 0.18)) / 0.18)) * st.Pop;
             if (fade <= 0.03f) return;
             Put(fade < 0.6f ? box.Dim : box, q, lx, -bh / 2 * sy * fade - drop, angle, sx * fade, sy * fade, true);
         }

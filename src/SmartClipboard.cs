@@ -120,11 +120,11 @@ namespace CopyCourier {
       if (load != ParcelKind.None) {
         Shape sh = Look.ShapeOf(load, big, cut);
         SizeF ls = Look.ShapeSize(sh);
-        float h = 10.4f * u;
-        // h is the drawn width and w the height, keeping the shape's aspect. At s=16 an envelope
-        // (40x28) is 10.4 by 7.28, with its bottom at 12.4, one unit above the base line at 13.4.
-        float w = h * ls.Height / ls.Width;
-        DrawParcel(g, new RectangleF(5.4f * u, 12.4f * u - w, h, w), load, big, cut); }
+        float w = 10.4f * u;
+        // The height keeps the shape's aspect. At s=16 an envelope (40x28) is 10.4 by 7.28, with
+        // its bottom at 12.4, one unit above the base line at 13.4.
+        float h = w * ls.Height / ls.Width;
+        DrawParcel(g, new RectangleF(5.4f * u, 12.4f * u - h, w, h), load, big, cut); }
       using (Pen truck = new Pen(Steel, Math.Max(1.4f, 1.9f * u)))
       using (Pen halo = new Pen(Color.FromArgb(0xDC, 20, 30, 45), Math.Max(2.4f, 3.3f * u)))
       using (SolidBrush hub = new SolidBrush(Color.FromArgb(0xFF, 40, 44, 52)))
@@ -410,8 +410,8 @@ namespace CopyCourier {
       Native.SIZE sz = new Native.SIZE { cx = Math.Min(size.Width, capacity.Width), cy = Math.Min(size.Height, capacity.Height) };
       // With ULW_ALPHA and AC_SRC_ALPHA, per-pixel alpha is taken as premultiplied, which the
       // PArgb bitmap supplies. Constant alpha 255 leaves it unscaled.
-      Native.BLENDFUNCTION ctx = new Native.BLENDFUNCTION { BlendOp = Native.AC_SRC_OVER, SourceConstantAlpha = 255, AlphaFormat = Native.AC_SRC_ALPHA };
-      return Native.UpdateLayeredWindow(hwnd, IntPtr.Zero, ref dst, ref sz, memDc, ref src, 0, ref ctx, Native.ULW_ALPHA);
+      Native.BLENDFUNCTION blend = new Native.BLENDFUNCTION { BlendOp = Native.AC_SRC_OVER, SourceConstantAlpha = 255, AlphaFormat = Native.AC_SRC_ALPHA };
+      return Native.UpdateLayeredWindow(hwnd, IntPtr.Zero, ref dst, ref sz, memDc, ref src, 0, ref blend, Native.ULW_ALPHA);
     }
 
     public void Release() {

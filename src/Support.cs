@@ -200,7 +200,7 @@ namespace CopyCourier
             // Fixed seeds make each sound come out the same on every call.
             Random r = new Random(21);
             double bubblePhase = 0;
-            double swBp = 0, swBp2 = 0, swHp = 0;
+            double swLp = 0, swBp = 0;
             for (int i = 0; i < n; i++)
             {
                 double t = (double)i / Rate;
@@ -225,19 +225,19 @@ namespace CopyCourier
                 {
                     // The centre climbs from 800 Hz to 4000 Hz over 140 ms, then holds.
                     double bpF = 800 + 3200 * Math.Min(1.0, u / 0.140);
-                    // This is a state-variable filter. swBp holds the low-pass state, swBp2 is the
+                    // This is a state-variable filter. swLp holds the low-pass state, swBp is the
                     // band-pass output, and 0.5 sets the damping. bpW is about 0.11 at 800 Hz and
                     // 0.56 at 4000 Hz.
                     double bpW = 2 * Math.Sin(Math.PI * bpF / Rate);
-                    swBp += bpW * swBp2;
-                    double hp = Noise(r) - swBp - 0.5 * swBp2;
-                    swBp2 += bpW * hp;
+                    swLp += bpW * swBp;
+                    double hp = Noise(r) - swLp - 0.5 * swBp;
+                    swBp += bpW * hp;
                     // There is a 15 ms rise, and the swish reaches zero at u = 160 ms, i.e. t =
                     // 220 ms, the end of the buffer.
                     double env = Math.Min(1.0, u / 0.015) * Math.Max(0.0, 1.0 - u / 0.160);
                     // A 90 Hz wobble swings the level between 0.4 and 1.0.
                     double chop = 0.7 + 0.3 * Math.Sin(2 * Math.PI * 90 * u);
-                    b[i] += swBp2 * env * chop * 0.9;
+                    b[i] += swBp * env * chop * 0.9;
                 }
             }
             return b;
@@ -372,14 +372,14 @@ namespace CopyCourier
             foreach (double x in s) max = Math.Max(max, Math.Abs(x));
             // The fade is capped at the sound's length, so very short sounds fade across all of
             // it.
-            int swell = Math.Min(s.Length, 220);
+            int fade = Math.Min(s.Length, 220);
             short[] w = new short[s.Length];
             for (int i = 0; i < s.Length; i++)
             {
                 double v = (s[i] / max) * peak;
                 int fromEnd = s.Length - 1 - i;
                 // The last sample gets 0 and the one 110 from the end gets half.
-                if (fromEnd < swell) v *= (double)fromEnd / swell;
+                if (fromEnd < fade) v *= (double)fromEnd / fade;
                 // The clamp keeps the cast inside the short range.
                 w[i] = (short)Math.Round(Math.Max(-1.0, Math.Min(1.0, v)) * 32767.0);
             }
