@@ -134,7 +134,7 @@ namespace CopyCourier {
 			using (Bitmap bmp = new Bitmap(Column * 2, height, PixelFormat.Format32bppArgb))
 			using (Graphics g = Graphics.FromImage(bmp)) {
 				for (int c = 0; c < 2; c++) {
-					using (var b = new System.Drawing.SolidBrush(c == 0 ? Light : Dark))
+					using (var b = new SolidBrush(c == 0 ? Light : Dark))
 						g.FillRectangle(b, c * Column, 0, Column, height);
 					Flow(g, items, c * Column, c == 1);
 				}
@@ -151,8 +151,8 @@ namespace CopyCourier {
 			int x = x0 + 16;
 			int y = 16;
 			int rowH = 0;
-			using (System.Drawing.Font f = new System.Drawing.Font("Malgun Gothic", 11, GraphicsUnit.Pixel))
-			using (System.Drawing.SolidBrush tx = new System.Drawing.SolidBrush(dark ? Color.FromArgb(160, 160, 160) : Color.FromArgb(110, 110, 110))) {
+			using (Font f = new Font("Malgun Gothic", 11, GraphicsUnit.Pixel))
+			using (SolidBrush tx = new SolidBrush(dark ? Color.FromArgb(160, 160, 160) : Color.FromArgb(110, 110, 110))) {
 				foreach (Item it in items) {
 					// The 22 px row gap leaves room for the 11 px caption drawn 2 px below the
 					// image. For example, with x0 = 0, a 200 px image at x = 900 would end at

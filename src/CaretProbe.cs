@@ -236,12 +236,12 @@ namespace CopyCourier {
 				if (ht <= 0 || (l == 0 && t == 0)) return null;
 				return new CaretInfo { Point = new Point(l + w / 2, t + ht / 2), Height = ht, Source = "msaa" };
 			}
-			catch (System.Exception) { return null; }
+			catch (Exception) { return null; }
 			finally {
 				// The COM object is released on every path, including early returns and
 				// exceptions.
-				if (obj != null && System.Runtime.InteropServices.Marshal.IsComObject(obj)) {
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(obj);
+				if (obj != null && Marshal.IsComObject(obj)) {
+					Marshal.ReleaseComObject(obj);
 				}
 			}
 		}

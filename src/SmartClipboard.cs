@@ -85,7 +85,7 @@ namespace CopyCourier {
           File.Move(path, old); }
         string dir = Path.GetDirectoryName(path);
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-        File.AppendAllText(path, line + "\r\n", new System.Text.UTF8Encoding(false));
+        File.AppendAllText(path, line + "\r\n", new UTF8Encoding(false));
         // This counts lines appended by this instance, not lines in the file.
         Lines += 1;
       } catch (IOException) {

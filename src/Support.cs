@@ -250,9 +250,8 @@ namespace CopyCourier
             double[] b = new double[n];
             Random r = new Random(31);
             double[] times = { 0.0, 0.035 };
-            foreach (double ct in times)
+            foreach (double t0 in times)
             {
-                double t0 = ct;
                 double hp = 0;
                 // The second snip starts at sample 1543 (0.035 × 44100). Each snip is cut off
                 // after 60 ms, so the second ends near 95 ms.
@@ -349,7 +348,7 @@ namespace CopyCourier
             double[] freqs = { 659.25, 523.25 };   // E5 then C5
             for (int k = 0; k < 2; k++)
             {
-                int start = (int)(7056 * k);   // the second joins 0.16 s in and the two ring together
+                int start = 7056 * k;   // the second joins 0.16 s in and the two ring together
                 for (int i = start; i < n; i++)
                 {
                     double t = (double)(i - start) / Rate;
@@ -424,7 +423,7 @@ namespace CopyCourier
     // Everything that touches the device happens on one thread. waveOutUnprepareHeader can't
     // run while the same buffer is still queued, and a reset from another thread would race
     // the buffers it hands back.
-    public sealed class SoundEngine : System.IDisposable
+    public sealed class SoundEngine : IDisposable
     {
         const int Voices = 4;
         const double IdleClose = 4.0;

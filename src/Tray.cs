@@ -311,7 +311,7 @@ namespace CopyCourier
         }
 
         // 자정 1초 뒤까지 남은 밀리초. 최소 1초, 최대 int.MaxValue
-        public static int MsUntilMidnight(System.DateTime now)
+        public static int MsUntilMidnight(DateTime now)
         {
             // At 23:59:30 this gives 30,000 + 1,000 = 31,000 ms, and at exactly midnight
             // 86,401,000 ms. The extra second makes the tick land after the date has changed.

@@ -142,20 +142,15 @@ namespace CopyCourier
                 // 열린 꽁무니
                 Poly(g, Interior, 0, R(-10f, DoorTop, 28f, -21f));
                 Poly(g, BackWall, 0, R(-4, -57, 22, -29));
+                // Diagonals from the doorway corners to the back wall corners give the box its
+                // depth.
+                using (var d = new Pen(Color.FromArgb(255, 0x28, 0x2B, 0x34), 0.8f))
                 {
-                    var d = new Pen(Color.FromArgb(255, 0x28, 0x2B, 0x34), 0.8f);
-                    // Diagonals from the doorway corners to the back wall corners give the box its
-                    // depth.
-                    try { g.DrawLine(d, -10, -64, -4, -57); g.DrawLine(d, 28, -64, 22, -57); }
-                    finally { if (d != null) d.Dispose(); }
+                    g.DrawLine(d, -10, -64, -4, -57); g.DrawLine(d, 28, -64, 22, -57);
                 }
                 Poly(g, Floor, 0, new[] { new PointF(-10, -21), new PointF(28, -21), new PointF(22, -29), new PointF(-4, -29) });
                 Line(g, Color.FromArgb(255, 120, 90, 60), 0.7f, -7f, -25f, 25f, -25f);
-                {
-                    var p = new Pen(ParcelArt.Ink, 1.3f);
-                    try { g.DrawRectangle(p, -10, -64, 38, 43); }
-                    finally { if (p != null) p.Dispose(); }
-                }
+                using (var p = new Pen(ParcelArt.Ink, 1.3f)) g.DrawRectangle(p, -10, -64, 38, 43);
                 // The tail lights sit just outside both sides of the 38-unit-wide opening, which
                 // runs from -10 to 28.
                 Poly(g, TailRed, 0.8f, R(-13f, -30f, -10.5f, -22f));
