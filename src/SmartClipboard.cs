@@ -261,7 +261,7 @@ namespace CopyCourier {
         if (vk == VK.F) return ChordKind.Sort;
         if (vk == VK.Up) return ChordKind.ClimbUp;
         if (vk == VK.Down) return ChordKind.ClimbDown;
-        if (vk == VK.Return) return ChordKind.Throw;                   // Enter
+        if (vk == VK.Return) return ChordKind.Throw; // Enter
         return ChordKind.Typing; }
       if (k.Shift && k.Extended && vk == VK.Insert) return ChordKind.Paste;
       if (k.Shift && k.Extended && vk == VK.Delete) return ChordKind.Cut;
